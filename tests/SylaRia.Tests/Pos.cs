@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace SylaRia.Tests
+{
+    /// <summary>
+    /// A POS work directory with its sylaria.ini, and the processing stand-in it talks to.
+    /// </summary>
+    public sealed class Pos : IDisposable
+    {
+        public readonly string Dir;
+        public readonly int Port;
+        public Processing.Server Server;
+        public SylaRia Lc;
+
+        public Pos(params string[] settings) : this(true, settings) { }
+
+        public Pos(bool bServer, params string[] settings)
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "sylaria-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            Port = FreePort();
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("URL процессинга = http://127.0.0.1:" + Port + "/");
+            sb.AppendLine("Пароль пользователя на процессинге = secret");
+            sb.AppendLine("Идентификатор юридического лица Партнера = 1");
+            sb.AppendLine("Идентификатор торговой точки Партнера = 1");
+            sb.AppendLine("Идентификатор кассы Партнера = 1");
+            sb.AppendLine("Время ожидания ответа процессинга, сек. = 5");
+            sb.AppendLine("Адрес FTP для автообновления и передачи логов = ftp://127.0.0.1:1");
+            foreach (string s in settings)
+            {
+                sb.AppendLine(s);
+            }
+            File.WriteAllText(IniFile, sb.ToString());
+            Server = new Processing.Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "processing.txt"));
+            if (bServer)
+            {
+                Server.Start(Port);
+            }
+        }
+
+        public string IniFile { get { return Path.Combine(Dir, "sylaria.ini"); } }
+        public string LogFile { get { return Path.Combine(Dir, "sylaria.log"); } }
+
+        public SylaRia Start()
+        {
+            Lc = new SylaRia();
+            if (Lc.Initialize(Dir) != 0)
+            {
+                throw new InvalidOperationException("Initialize failed");
+            }
+            return Lc;
+        }
+
+        public decimal Balance(string card)
+        {
+            return Server.FindCard(card).Balance;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            if (Lc != null)
+            {
+                Lc.Close();
+            }
+            try
+            {
+                Server.Stop();
+            }
+            catch
+            {
+            }
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch
+            {
+            }
+        }
+    }
+}
