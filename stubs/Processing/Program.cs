@@ -121,9 +121,15 @@ namespace Processing
                 }
                 catch (Exception e)
                 {
-                    Console.Error.WriteLine(e);
-                    ctx.Response.StatusCode = 500;
-                    ctx.Response.Close();
+                    Console.Error.WriteLine(e.Message);
+                    try
+                    {
+                        ctx.Response.StatusCode = 500;
+                        ctx.Response.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }

@@ -23,14 +23,24 @@ namespace SylaRia.Tests
             Dir = Path.Combine(Path.GetTempPath(), "sylaria-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Port = FreePort();
+            string[] lines =
+            {
+                "URL процессинга = http://127.0.0.1:" + Port + "/",
+                "Пароль пользователя на процессинге = secret",
+                "Идентификатор юридического лица Партнера = 1",
+                "Идентификатор торговой точки Партнера = 1",
+                "Идентификатор кассы Партнера = 1",
+                "Время ожидания ответа процессинга, сек. = 5",
+                "Адрес FTP для автообновления и передачи логов = ftp://127.0.0.1:1",
+            };
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("URL процессинга = http://127.0.0.1:" + Port + "/");
-            sb.AppendLine("Пароль пользователя на процессинге = secret");
-            sb.AppendLine("Идентификатор юридического лица Партнера = 1");
-            sb.AppendLine("Идентификатор торговой точки Партнера = 1");
-            sb.AppendLine("Идентификатор кассы Партнера = 1");
-            sb.AppendLine("Время ожидания ответа процессинга, сек. = 5");
-            sb.AppendLine("Адрес FTP для автообновления и передачи логов = ftp://127.0.0.1:1");
+            foreach (string s in lines)
+            {
+                if (Array.Find(settings, x => x.Split('=')[0] == s.Split('=')[0]) == null)
+                {
+                    sb.AppendLine(s);
+                }
+            }
             foreach (string s in settings)
             {
                 sb.AppendLine(s);

@@ -1,0 +1,31 @@
+using Xunit;
+
+namespace SylaRia.Tests
+{
+    public class PurchaseNoWriteoffTests
+    {
+        const string Card = "2559000000001";
+
+        [Fact]
+        public void PurchasesWithoutWriteoffAccrueOnly()
+        {
+            using (Pos pos = new Pos())
+            {
+                SylaRia lc = pos.Start();
+                Assert.Equal(0m, lc.DoPurchase(Card, "1", PurchaseTests.Items(lc, 100m, 0m, 100m, 0m)));
+                Assert.Equal(10m, lc.GetPoints());
+                Assert.Equal(0, lc.DoPurchase100(Card, "2", PurchaseTests.Items(lc, 10000m, 0m)));
+                Assert.Equal(0, lc.DoPuschase100(Card, "3", PurchaseTests.Items(lc, 10000m, 0m)));
+                Assert.Equal(500, lc.GetPoints100());
+                Assert.Equal(0m, lc.ChequeNo(Card, "4", 100m));
+                Item it = lc.CreateItem();
+                it.Summ = 100m;
+                Assert.Equal(0m, lc.ChequeItems(Card, "5", "no", new[] { it }));
+                Assert.Equal(1030m, pos.Balance(Card));
+                Assert.Equal(99m, lc.ChequeMax(Card, "6", 100m));
+                Assert.Equal(0.05m, lc.GetPoints());
+                Assert.Equal(931.05m, pos.Balance(Card));
+            }
+        }
+    }
+}
