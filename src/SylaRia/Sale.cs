@@ -31,6 +31,7 @@ namespace SylaRia
         public Item[] Items;
         public decimal MaxWriteoff;
         public string Contract;
+        public string Message = "";
         public Sale() { }
     }
 

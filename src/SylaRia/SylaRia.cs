@@ -2268,6 +2268,8 @@ namespace SylaRia
             {
                 if (saleArray[i].PosServ.POS == posServ.POS & saleArray[i].PosServ.BuisnessUnit == posServ.BuisnessUnit)
                 {
+                    lct.Sale = saleArray[i].Sale;
+                    lct.Transaction = saleArray[i].Transaction;
                     ArrayItems aiItems = new ArrayItems();
                     Item[] itItems = new Item[0];
                     itItems = lct.GetBonusByItems();
@@ -2378,7 +2380,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems);
+            decimal res = (decimal)ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems) / 100;
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2420,7 +2422,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems);
+            decimal res = (decimal)ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems) / 100;
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2611,6 +2613,7 @@ namespace SylaRia
                         {
                             if (saT.bWndShowed)
                             {
+                                sLastNumber = sChequeNumber; bWndShowed = true;
                                 retVal = GetMaxDiscount100(sCardNumber, sChequeNumber, dChequeSum);
                                 saT.Sale = lct.Sale;
                                 saT.Transaction = lct.Transaction;
@@ -2777,6 +2780,7 @@ namespace SylaRia
                         {
                             if (saT.bWndShowed)
                             {
+                                sLastNumber = sChequeNumber; bWndShowed = true;
                                 retVal = GetMaxDiscountItems100(sCardNumber, sChequeNumber, aiItems);
                                 saT.Sale = lct.Sale;
                                 saT.Transaction = lct.Transaction;
@@ -3004,6 +3008,8 @@ namespace SylaRia
             {
                 if (saleArray[i].PosServ.POS == posServ.POS & saleArray[i].PosServ.BuisnessUnit == posServ.BuisnessUnit)
                 {
+                    lct.Sale = saleArray[i].Sale;
+                    lct.Transaction = saleArray[i].Transaction;
                     ArrayItems aiItems = new ArrayItems();
                     Item[] itItems = new Item[0];
                     itItems = lct.GetBonusByItems();

@@ -16,13 +16,31 @@ namespace SylaRia
     internal class SylaRiaThread
     {
         internal Common cmn;
-        internal string sMessage = "";
         internal Sale Sale;
         internal Transaction Transaction;
 
         private string sRequest = "";
         private string sResponse = "";
         private bool bOnline = true;
+
+        /// <summary>
+        /// The operator message; kept in the sale, so that each POS has its own.
+        /// </summary>
+        internal string sMessage
+        {
+            get
+            {
+                return Sale == null ? "" : Sale.Message;
+            }
+            set
+            {
+                if (Sale == null)
+                {
+                    Sale = new Sale();
+                }
+                Sale.Message = value;
+            }
+        }
 
         internal SylaRiaThread(Common cmnIn)
         {
