@@ -32,6 +32,7 @@ namespace SylaRia
         public decimal MaxWriteoff;
         public string Contract;
         public string Message = "";
+        public bool Done;
         public Sale() { }
     }
 

@@ -315,8 +315,9 @@ namespace SylaRia
         }
 
         /// <summary>
-        /// Completes the pending cheque with this write-off; returns the points written off. With
-        /// no link it is kept in the queue, with no write-off and an estimated accrual.
+        /// Completes the pending cheque with this write-off; returns the points written off (of a
+        /// completed cheque or return: what it wrote off). With no link it is kept in the queue,
+        /// with no write-off and an estimated accrual.
         /// </summary>
         internal decimal Cheque(decimal dDiscount)
         {
@@ -324,6 +325,10 @@ namespace SylaRia
             {
                 sMessage = "Нет чека для завершения";
                 return -1;
+            }
+            if (Sale.Done)
+            {
+                return Transaction.WriteoffBonus;
             }
             if (dDiscount > Sale.MaxWriteoff)
             {
@@ -347,6 +352,7 @@ namespace SylaRia
                 Transaction.ChargedBonus = Math.Round(Sale.ChequeSumm * cmn.dOffPercent / 100, 2);
                 Transaction.ActiveChargedBonus = Transaction.ChargedBonus;
                 Split(Sale.Items, 0);
+                Sale.Done = true;
                 sMessage = "Нет связи с процессингом, покупка будет отправлена позже";
                 return 0;
             }
@@ -356,6 +362,7 @@ namespace SylaRia
                 return code;
             }
             Split(Sale.Items, rs.Writeoff);
+            Sale.Done = true;
             sMessage = "Списано баллов: " + Decimal2StrPoint(rs.Writeoff) + "\r\nНачислено баллов: " +
                 Decimal2StrPoint(rs.Charged) + "\r\nБаланс: " + GetBalanceForPrint();
             return rs.Writeoff;
@@ -430,6 +437,7 @@ namespace SylaRia
             {
                 AddQueue(rq, "Возврат, карта " + rq.CardNumber + ", чек " + rq.ChequeNumber);
                 Transaction.Online = false;
+                Sale.Done = true;
                 sMessage = "Нет связи с процессингом, возврат будет отправлен позже";
                 return 0;
             }
@@ -438,6 +446,7 @@ namespace SylaRia
             {
                 return code;
             }
+            Sale.Done = true;
             sMessage = "Возврат: списано с карты баллов: " + Decimal2StrPoint(rs.Returned) + "\r\nБаланс: " + GetBalanceForPrint();
             return rs.Returned;
         }

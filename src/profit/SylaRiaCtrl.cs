@@ -123,16 +123,15 @@ namespace profit
 
             newItem = new DCardInfoItem();
             newItem.Name = "AB";
-            // CardActiveBalance is multiplied by 100 without an int cast. The string therefore
-            // keeps any fractional part, so 12.345 becomes "1234.5", unlike BNS in GetInfo_V1.
-            newItem.Value = (tr.Sale.Card.CardActiveBalance * 100).ToString();
+            // Whole hundredths, as BNS in GetInfo_V1: 12.345 becomes "1234".
+            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
 
             newItem = new DCardInfoItem();
             newItem.Name = "BNS";
-            newItem.Value = (tr.Sale.Card.CardActiveBalance * 100).ToString();
+            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
@@ -216,7 +215,7 @@ namespace profit
 
             newItem = new DCardInfoItem();
             newItem.Name = "AB";
-            newItem.Value = (tr.Sale.Card.CardActiveBalance * 100).ToString();
+            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
@@ -311,8 +310,8 @@ namespace profit
                         SylaRia.Transaction tr = lc.GetTransaction();
 
                         arsResponse.Transaction.ID = tr.TransactionID;
-                        arsResponse.Transaction.Location = Terminal;
-                        arsResponse.Transaction.Terminal = Location;
+                        arsResponse.Transaction.Location = Location;
+                        arsResponse.Transaction.Terminal = Terminal;
                         arsResponse.Transaction.PartnerID = PartnerID;
                         arsResponse.Transaction.ClientID = arqRequest.ClientID;
                         arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -520,8 +519,8 @@ namespace profit
                 SylaRia.Transaction tr = lc.GetTransaction();
 
                 arsResponse.Transaction.ID = tr.TransactionID;
-                arsResponse.Transaction.Location = Terminal;
-                arsResponse.Transaction.Terminal = Location;
+                arsResponse.Transaction.Location = Location;
+                arsResponse.Transaction.Terminal = Terminal;
                 arsResponse.Transaction.PartnerID = PartnerID;
                 arsResponse.Transaction.ClientID = arqRequest.ClientID;
                 arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -756,8 +755,8 @@ namespace profit
                         SylaRia.Transaction tr = lc.GetTransaction();
 
                         arsResponse.Transaction.ID = tr.TransactionID;
-                        arsResponse.Transaction.Location = Terminal;
-                        arsResponse.Transaction.Terminal = Location;
+                        arsResponse.Transaction.Location = Location;
+                        arsResponse.Transaction.Terminal = Terminal;
                         arsResponse.Transaction.PartnerID = PartnerID;
                         arsResponse.Transaction.ClientID = arqRequest.ClientID;
                         arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -936,8 +935,8 @@ namespace profit
                 SylaRia.Transaction tr = lc.GetTransaction();
 
                 arsResponse.Transaction.ID = tr.TransactionID;
-                arsResponse.Transaction.Location = Terminal;
-                arsResponse.Transaction.Terminal = Location;
+                arsResponse.Transaction.Location = Location;
+                arsResponse.Transaction.Terminal = Terminal;
                 arsResponse.Transaction.PartnerID = PartnerID;
                 arsResponse.Transaction.ClientID = arqRequest.ClientID;
                 arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -1232,9 +1231,8 @@ namespace profit
 
                 newItem = new CardInfoItem();
                 newItem.Name = "BNS";
-                // Balance is already in hundredths and is multiplied by 100 again. For example,
-                // 1234 gives "123400", while AB below gives "1234".
-                newItem.Value = (Balance * 100).ToString();
+                // Balance is already in hundredths, as AB below.
+                newItem.Value = Balance.ToString();
                 newItem.Type = "S";
                 // Every item in this overload uses relation "N", where the other GetInfo variants
                 // use "T".
@@ -1311,8 +1309,8 @@ namespace profit
                     {
                         SylaRia.Transaction tr = lc.GetTransaction();
                         arsResponse.Transaction.ID = tr.TransactionID;
-                        arsResponse.Transaction.Location = Terminal;
-                        arsResponse.Transaction.Terminal = Location;
+                        arsResponse.Transaction.Location = Location;
+                        arsResponse.Transaction.Terminal = Terminal;
                         arsResponse.Transaction.PartnerID = this.PartnerID;
                         arsResponse.Transaction.ClientID = arqRequest.ClientID;
                         arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -1430,8 +1428,8 @@ namespace profit
                 Balance =(int)(lc.Cheque((Decimal)(FullPayed / 100.0)) * 100);
                 SylaRia.Transaction tr = lc.GetTransaction();
                 arsResponse.Transaction.ID = tr.TransactionID;
-                arsResponse.Transaction.Location = Terminal;
-                arsResponse.Transaction.Terminal = Location;
+                arsResponse.Transaction.Location = Location;
+                arsResponse.Transaction.Terminal = Terminal;
                 arsResponse.Transaction.PartnerID = PartnerID;
                 arsResponse.Transaction.ClientID = arqRequest.ClientID;
                 arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -1508,12 +1506,12 @@ namespace profit
 
         public int AuthPoints_V1(object arqObj, object arsObj, int nFlags)
         {
-            return 0;
+            return AuthPoints_V1((_DloyconAuthRequestData)arqObj, (_DloyconAuthResponseData)arsObj, nFlags);
         }
 
         public int Reverse(object tObj)
         {
-            return 0;
+            return Reverse((_DloyconTransaction)tObj);
         }
 
         public int Reverse_V1(object tObj, int nFlags)
@@ -1556,8 +1554,8 @@ namespace profit
                         SylaRia.Transaction tr = lc.GetTransaction();
 
                         arsResponse.Transaction.ID = tr.TransactionID;
-                        arsResponse.Transaction.Location = Terminal;
-                        arsResponse.Transaction.Terminal = Location;
+                        arsResponse.Transaction.Location = Location;
+                        arsResponse.Transaction.Terminal = Terminal;
                         arsResponse.Transaction.PartnerID = PartnerID;
                         arsResponse.Transaction.ClientID = arqRequest.ClientID;
                         arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -1748,8 +1746,8 @@ namespace profit
                 SylaRia.Transaction tr = lc.GetTransaction();
 
                 arsResponse.Transaction.ID = tr.TransactionID;
-                arsResponse.Transaction.Location = Terminal;
-                arsResponse.Transaction.Terminal = Location;
+                arsResponse.Transaction.Location = Location;
+                arsResponse.Transaction.Terminal = Terminal;
                 arsResponse.Transaction.PartnerID = PartnerID;
                 arsResponse.Transaction.ClientID = arqRequest.ClientID;
                 arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -1886,8 +1884,8 @@ namespace profit
                         SylaRia.Transaction tr = lc.GetTransaction();
 
                         arsResponse.Transaction.ID = tr.TransactionID;
-                        arsResponse.Transaction.Location = Terminal;
-                        arsResponse.Transaction.Terminal = Location;
+                        arsResponse.Transaction.Location = Location;
+                        arsResponse.Transaction.Terminal = Terminal;
                         arsResponse.Transaction.PartnerID = PartnerID;
                         arsResponse.Transaction.ClientID = arqRequest.ClientID;
                         arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -2070,8 +2068,8 @@ namespace profit
                 SylaRia.Transaction tr = lc.GetTransaction();
 
                 arsResponse.Transaction.ID = tr.TransactionID;
-                arsResponse.Transaction.Location = Terminal;
-                arsResponse.Transaction.Terminal = Location;
+                arsResponse.Transaction.Location = Location;
+                arsResponse.Transaction.Terminal = Terminal;
                 arsResponse.Transaction.PartnerID = PartnerID;
                 arsResponse.Transaction.ClientID = arqRequest.ClientID;
                 arsResponse.Transaction.ClientIDType = arqRequest.ClientIDType;
@@ -2174,7 +2172,7 @@ namespace profit
         {
             RefundRequest rrq = (RefundRequest)rrqObj;
             RefundResponse rrs = (RefundResponse)rrsObj;
-            return 0;
+            return Refund(rrq, rrs);
         }
 
         public int Refund_V1(object rrqObj, object rrsObj, int nFlags)
@@ -2399,12 +2397,13 @@ namespace profit
 
         public int Flush()
         {
+            lc.lctQueue.SendQueue();
             return 0;
         }
 
         public string GetVersion()
         {
-            return "";
+            return lc.GetVersion();
         }
         public int SetCardMapping(string Mask)
         {
@@ -2428,25 +2427,46 @@ namespace profit
 
         public FmtCardInfo FindFmtCardInfoItem(CollectionCtrl c, string Name)
         {
-            FmtCardInfo ci = new FmtCardInfo();
-            return ci;
+            for (int i = 0; i < c.GetCount(); i++)
+            {
+                FmtCardInfo ci = (FmtCardInfo)c.GetItem(i);
+                if (ci.Name == Name)
+                {
+                    return ci;
+                }
+            }
+            return null;
         }
 
         public PaymentItem FindPaymentItem(CollectionCtrl c, string Mean)
         {
-            PaymentItem pi = new PaymentItem();
-            return pi;
+            for (int i = 0; i < c.GetCount(); i++)
+            {
+                PaymentItem pi = (PaymentItem)c.GetItem(i);
+                if (pi.PayMeans == Mean)
+                {
+                    return pi;
+                }
+            }
+            return null;
         }
 
         public _Dextensions FindExtension(CollectionCtrl c, string Type, int Critical)
         {
-            _Dextensions exts = new DExtension();
-            return exts;
+            for (int i = 0; i < c.GetCount(); i++)
+            {
+                _Dextensions exts = (_Dextensions)c.GetItem(i);
+                if (exts.Type == Type && exts.Critical == Critical)
+                {
+                    return exts;
+                }
+            }
+            return null;
         }
 
         public string SHA1(string str)
         {
-            return "";
+            return lc.lct.GetSHA1(str);
         }
 
         public int GetInfoDeals(string ClientID, int ClientIDType, InfoDealsResponse id)

@@ -33,6 +33,10 @@ namespace Processing
         public bool Active;
     }
 
+    /// <summary>
+    /// An operation on a card: Charged is what it put on the card, Writeoff what it took off (for a
+    /// return: the written-off points given back and the accrual taken back).
+    /// </summary>
     public class Tx
     {
         public string ID;
@@ -244,15 +248,15 @@ namespace Processing
                         }
                         decimal dShare = p.Summ == 0 ? 0 : Math.Min(rq.Summ, p.Summ - p.Returned) / p.Summ;
                         p.Returned += Math.Min(rq.Summ, p.Summ - p.Returned);
-                        tx.Charged = Math.Round(p.Charged * dShare, 2);
-                        tx.Writeoff = Math.Round(p.Writeoff * dShare, 2);
-                        rs.Returned = tx.Charged;
-                        Apply(tx, tx.Writeoff - tx.Charged);
+                        tx.Charged = Math.Round(p.Writeoff * dShare, 2);
+                        tx.Writeoff = Math.Round(p.Charged * dShare, 2);
+                        rs.Returned = tx.Writeoff;
+                        Apply(tx, tx.Charged - tx.Writeoff);
                         break;
                     default:
                         return Fail(-7, "Неизвестная операция " + rq.Operation);
                 }
-                rs.Charged = rq.Operation == "return" ? 0 : tx.Charged;
+                rs.Charged = tx.Charged;
                 rs.ActiveCharged = rs.Charged;
                 rs.Writeoff = tx.Writeoff;
             }
