@@ -301,7 +301,7 @@ namespace SylaRia
 				// throws, the rest of temp stays default and the call goes on.
 				for (int i = 0; i < Count; i++)
 				{
-					IntPtr ipItem = new IntPtr(List.ToInt32() + Marshal.SizeOf(typeof(RKTransactInfoEx)) * i);
+					IntPtr ipItem = new IntPtr(List.ToInt64() + Marshal.SizeOf(typeof(RKTransactInfoEx)) * i);
 					temp[i] = new RKTransactInfoEx();
 					temp[i] = (RKTransactInfoEx)Marshal.PtrToStructure(ipItem, typeof(RKTransactInfoEx));
 				}
@@ -356,7 +356,7 @@ namespace SylaRia
 			{
 				// Item idx is at ipItems + idx * SizeOf(Items). The caller must pass iItemsCount
 				// contiguous structs.
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(Items)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(Items)) * idx);
 				tItems[idx] = (Items)Marshal.PtrToStructure(ipItem, typeof(Items));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -389,7 +389,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
@@ -437,7 +437,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -471,7 +471,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
 				tItems[idx] = (ItemsLim)Marshal.PtrToStructure(ipItem, typeof(ItemsLim));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -501,7 +501,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -794,7 +794,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(Items)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(Items)) * idx);
 				tItems[idx] = (Items)Marshal.PtrToStructure(ipItem, typeof(Items));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -823,7 +823,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -858,7 +858,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -901,7 +901,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
 				tItems[idx] = (ItemsLim)Marshal.PtrToStructure(ipItem, typeof(ItemsLim));
 				Item tItem = new Item();
 				tItem = new Item();
@@ -930,7 +930,7 @@ namespace SylaRia
 			SylaRia.ArrayItems aItems = lc.CreateArrayItems();
 			for (int idx = 0; idx < tItems.Length; idx++)
 			{
-				IntPtr ipItem = new IntPtr(ipItems.ToInt32() + Marshal.SizeOf(typeof(ItemsX)) * idx);
+				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
 				tItem = new Item();

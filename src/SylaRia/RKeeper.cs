@@ -947,7 +947,7 @@ namespace SylaRia
         internal int Transaction(int Card, RKTransactInfo Info)
         {
             string sCardNumber = GenCardNumber(Card.ToString());
-            RKTransactInfo RKTransactInfo = new RKTransactInfo();
+            RKTransactInfo RKTransactInfo = Info;
             lc.lct.WriteLog("Transaction");
             if (lc == null)
             {
@@ -955,8 +955,6 @@ namespace SylaRia
                 lc.Init();
             }
             int ret = 0;
-            // The values here come from a newly created struct and not from Info, so Kind and
-            // Summa hold their defaults.
             int summa = (int)RKTransactInfo.Summa;
             lc.lct.WriteLog("Transaction Kind: " + RKTransactInfo.Kind.ToString() + " Summa: " + summa.ToString());
             uint RKCheckB = RKTransactInfo.RKCheckB;

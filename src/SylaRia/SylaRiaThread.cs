@@ -502,9 +502,12 @@ namespace SylaRia
         #endregion
 
         #region Items
+        /// <summary>
+        /// What the line costs: the discounted sum, else the sum, else price times quantity.
+        /// </summary>
         private static decimal ItemSumm(Item it)
         {
-            return it.SummDiscounted != 0 ? it.SummDiscounted : it.Summ;
+            return it.SummDiscounted != 0 ? it.SummDiscounted : it.Summ != 0 ? it.Summ : it.Price * it.Quantity;
         }
 
         private static decimal Allowance(Item it)
