@@ -3605,7 +3605,10 @@ namespace SylaRia
             {
                 FtpWebRequest request =
                     (FtpWebRequest)WebRequest.Create(cmn.sFTP);
-                request.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                if (request.Proxy != null)
+                {
+                    request.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                }
                 if (cmn.bUseProxy)
                 {
                     WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.sHttpPort);
