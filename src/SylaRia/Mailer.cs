@@ -45,7 +45,7 @@ namespace SylaRia
     }
     private void SendOldLog(string date, string adress)
     {
-      string sF = "Log\\" + date;
+      string sF = cmn.sWorkDir + "Log\\" + date;
       string sB = "Log file in attach";
       string sT = "Log " + myId;
       string[] attachs = {};
@@ -73,7 +73,7 @@ namespace SylaRia
     }
     private void SendCurrentLog(string adress)
     {
-      string sF = "sylaria";
+      string sF = cmn.sWorkDir + "sylaria";
       string sB = "Log file in attach";
       string sT = "Log " + myId;
       string[] attachs = { };

@@ -207,6 +207,13 @@ namespace SylaRia
             sNewDir = sWorkDir + sNewDir;
 
             Ini();
+            mailer = new Mailer(cmn, this);
+            if (cmn.bSendLogMail)
+            {
+                trdmail = new Thread(new ThreadStart(MailStart));
+                trdmail.IsBackground = true;
+                trdmail.Start();
+            }
 
             cmn.ver.sTermVersion = sTermVersion;
             lct = new SylaRiaThread(cmn);
