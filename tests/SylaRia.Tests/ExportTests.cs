@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -22,6 +23,7 @@ namespace SylaRia.Tests
             File.WriteAllText(Path.Combine(Pos.Dir, "SylaRiaBins.ini"), "5259335\r\n");
             InitializeResult = Export.Initialize(Marshal.StringToHGlobalAnsi(Pos.Dir));
             Export.Init();
+            Pos.AwaitStart((SylaRia)typeof(Export).GetField("lc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         public void Restart()

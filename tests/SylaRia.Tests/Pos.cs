@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 
 namespace SylaRia.Tests
 {
@@ -63,7 +65,18 @@ namespace SylaRia.Tests
             {
                 throw new InvalidOperationException("Initialize failed");
             }
+            AwaitStart(Lc);
             return Lc;
+        }
+
+        /// <summary>
+        /// Waits for the queue thread's start (update check, first queue sending), so that no
+        /// test closes it in the middle: Close aborts it, and an abort inside the log's mutex or a
+        /// socket call breaks the later tests of this process.
+        /// </summary>
+        public static void AwaitStart(SylaRia lc)
+        {
+            ((Thread)typeof(SylaRia).GetField("trd", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lc)).Join(30000);
         }
 
         public decimal Balance(string card)

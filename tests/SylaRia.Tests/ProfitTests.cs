@@ -22,6 +22,7 @@ namespace SylaRia.Tests
                 C.Location = "L1";
                 C.PartnerID = "P1";
                 Assert.Equal(0, C.Initialize(Pos.Dir));
+                Pos.AwaitStart(C.lc);
             }
 
             public string Item(CollectionCtrl c, string name, string type, string relation)

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace SylaRia.Tests
@@ -31,7 +30,7 @@ namespace SylaRia.Tests
                 byte[] dll = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("new SylaRia.dll ", 5000)));
                 Publish(ftp, "9.9.9.9", dll);
                 SylaRia lc = pos.Start();
-                Assert.True(Ftp.WaitFor(lc.IsUpdated));
+                Assert.True(lc.IsUpdated());
                 Assert.Equal(dll, File.ReadAllBytes(Path.Combine(pos.Dir, "Update", "SylaRia.dll")));
                 Assert.Equal("9.9.9.9", File.ReadAllLines(Path.Combine(pos.Dir, "Update", "SylaRia.inf"))[0]);
             }
@@ -47,8 +46,7 @@ namespace SylaRia.Tests
                 {
                     Publish(ftp, version, new byte[] { 1, 2, 3 });
                     SylaRia lc = pos.Start();
-                    Assert.True(Ftp.WaitFor(() => File.Exists(Path.Combine(pos.Dir, "Update", "New", "SylaRia.inf"))));
-                    Thread.Sleep(1000);
+                    Assert.True(File.Exists(Path.Combine(pos.Dir, "Update", "New", "SylaRia.inf")));
                     Assert.False(lc.IsUpdated());
                     Assert.False(File.Exists(Path.Combine(pos.Dir, "Update", "SylaRia.dll")));
                 }
