@@ -106,6 +106,7 @@ namespace Mail
         private void Listen(int port, Action<Session> serve)
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, port);
+            l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             l.Start();
             listeners.Add(l);
             Thread t = new Thread(() =>
