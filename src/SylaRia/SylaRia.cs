@@ -2620,7 +2620,8 @@ namespace SylaRia
                         {
                             if (saT.bWndShowed)
                             {
-                                sLastNumber = sChequeNumber; bWndShowed = true;
+                                sLastNumber = sChequeNumber;
+                                bWndShowed = true;
                                 retVal = GetMaxDiscount100(sCardNumber, sChequeNumber, dChequeSum);
                                 saT.Sale = lct.Sale;
                                 saT.Transaction = lct.Transaction;
@@ -2787,7 +2788,8 @@ namespace SylaRia
                         {
                             if (saT.bWndShowed)
                             {
-                                sLastNumber = sChequeNumber; bWndShowed = true;
+                                sLastNumber = sChequeNumber;
+                                bWndShowed = true;
                                 retVal = GetMaxDiscountItems100(sCardNumber, sChequeNumber, aiItems);
                                 saT.Sale = lct.Sale;
                                 saT.Transaction = lct.Transaction;
