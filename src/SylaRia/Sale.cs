@@ -46,7 +46,6 @@ namespace SylaRia
         public string TransactionID = "";
         public DateTime DateTime;
         public decimal ChargedBonus, ActiveChargedBonus, WriteoffBonus, ReturnedBonus;
-        public bool Online = true;
         public Sale Sale;
         public Transaction() { }
     }

@@ -347,7 +347,6 @@ namespace SylaRia
                 AddQueue(rq, "Покупка, карта " + rq.CardNumber + ", чек " + rq.ChequeNumber);
                 Transaction = new Transaction();
                 Transaction.Sale = Sale;
-                Transaction.Online = false;
                 Transaction.DateTime = rq.ChequeDate;
                 Transaction.ChargedBonus = Math.Round(Sale.ChequeSumm * cmn.dOffPercent / 100, 2);
                 Transaction.ActiveChargedBonus = Transaction.ChargedBonus;
@@ -433,14 +432,6 @@ namespace SylaRia
             rq.PurchaseDate = dtPurchaseDate;
             rq.PurchasePOS = pos;
             Response rs = Send(rq);
-            if (rs == null)
-            {
-                AddQueue(rq, "Возврат, карта " + rq.CardNumber + ", чек " + rq.ChequeNumber);
-                Transaction.Online = false;
-                Sale.Done = true;
-                sMessage = "Нет связи с процессингом, возврат будет отправлен позже";
-                return 0;
-            }
             int code = Check(rs);
             if (code != 0)
             {
