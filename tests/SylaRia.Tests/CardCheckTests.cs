@@ -11,6 +11,7 @@ namespace SylaRia.Tests
             {
                 SylaRia lc = pos.Start();
                 Assert.Equal(1, lc.IsWriteOffCard("2559000000001"));
+                Assert.Equal(1, lc.IsWriteOffCard(" 2559 0000 0000 1 "));
                 Assert.Equal(1, lc.IsWriteOffCard("5259335000000001"));
                 Assert.Equal(1, lc.IsWriteOffCard(new string('a', 40)));
                 Assert.Equal(2, lc.IsWriteOffCard("2550000000008"));

@@ -33,6 +33,7 @@ namespace SylaRia.Tests
                 SylaRia lc = pos.Start();
                 Assert.Equal(495m, lc.GetMaxDiscount(Card, "101", 500m));
                 Assert.Equal(100m, lc.Cheque(100m));
+                Assert.Equal(100m, lc.Cheque(50m));
                 Assert.Equal(20m, lc.GetPoints());
                 Assert.Equal(20m, lc.GetBonus());
                 Assert.Equal(2000, lc.GetPoints100());
@@ -63,6 +64,7 @@ namespace SylaRia.Tests
             using (Pos pos = new Pos())
             {
                 SylaRia lc = pos.Start();
+                Assert.Equal(-1m, lc.Cheque(10m));
                 Assert.Equal(99m, lc.GetMaxDiscount(Card, "7", 100m));
                 Assert.Equal(-5m, lc.Cheque(99.01m));
                 Assert.Equal(0m, lc.ChequeCom(0m));
