@@ -321,7 +321,7 @@ namespace SylaRia
         /// </summary>
         internal decimal Cheque(decimal dDiscount)
         {
-            if (Sale == null)
+            if (Sale == null || (Sale.Card.CardNumber == "" && Sale.Card.CardHash == ""))
             {
                 sMessage = "Нет чека для завершения";
                 return -1;

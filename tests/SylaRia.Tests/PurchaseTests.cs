@@ -65,6 +65,7 @@ namespace SylaRia.Tests
             {
                 SylaRia lc = pos.Start();
                 Assert.Equal(-1m, lc.Cheque(10m));
+                Assert.Equal(-1m, lc.Cheque(0m));
                 Assert.Equal(99m, lc.GetMaxDiscount(Card, "7", 100m));
                 Assert.Equal(-5m, lc.Cheque(99.01m));
                 Assert.Equal(0m, lc.ChequeCom(0m));
