@@ -20,10 +20,15 @@ namespace SylaRia
             Article = "";
             ArticleName = "";
         }
+
+        internal Item Copy()
+        {
+            return (Item)MemberwiseClone();
+        }
     }
 
     /// <summary>
-    /// The same cheque line for the *100 methods: money in hundredths, quantity in thousandths.
+    /// The cheque line that GetBonusByItems100 hands back: money in hundredths, quantity in thousandths.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     [System.Runtime.InteropServices.ComVisible(true)]

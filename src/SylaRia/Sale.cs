@@ -31,7 +31,6 @@ namespace SylaRia
         public Item[] Items;
         public decimal MaxWriteoff;
         public string Contract;
-        public string Message = "";
         public bool Done;
         public Sale() { }
     }

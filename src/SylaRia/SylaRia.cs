@@ -854,6 +854,15 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
+                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
+                if (itItems[i].SummDiscounted == 0)
+                {
+                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
+                }
+                else
+                {
+                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
+                }
             }
             decimal res = ContractChequeItems(sCardNumber, sContractNumber, sChequeNumber, itItems);
             if (res >= 0)
@@ -881,6 +890,15 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
+                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
+                if (itItems[i].SummDiscounted == 0)
+                {
+                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
+                }
+                else
+                {
+                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
+                }
             }
             decimal res = ContractReturnItems(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, itItems);
             if (res >= 0)
@@ -918,6 +936,15 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
+                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
+                if (itItems[i].SummDiscounted == 0)
+                {
+                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
+                }
+                else
+                {
+                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
+                }
             }
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
             if (res >= 0)
@@ -1037,6 +1064,15 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
+                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
+                if (itItems[i].SummDiscounted == 0)
+                {
+                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
+                }
+                else
+                {
+                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
+                }
             }
 
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
@@ -2387,7 +2423,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems) / 100;
+            decimal res = (decimal)ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems);
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2410,7 +2446,7 @@ namespace SylaRia
             }
             if (res >= 0)
             {
-                return (Convert.ToInt32(res * 100));
+                return (Convert.ToInt32(res));
             }
             return (Convert.ToInt32(res));
         }
@@ -2429,7 +2465,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems) / 100;
+            decimal res = (decimal)ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems);
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2452,7 +2488,7 @@ namespace SylaRia
             }
             if (res >= 0)
             {
-                return (Convert.ToInt32(res * 100));
+                return (Convert.ToInt32(res));
             }
             return (Convert.ToInt32(res));
         }
@@ -2845,6 +2881,15 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
+                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
+                if (itItems[i].SummDiscounted == 0)
+                {
+                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
+                }
+                else
+                {
+                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
+                }
             }
             int retVal = 0;
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);

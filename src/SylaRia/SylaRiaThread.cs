@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -23,22 +24,21 @@ namespace SylaRia
         private string sResponse = "";
         private bool bOnline = true;
 
+        private Dictionary<string, string> messages = new Dictionary<string, string>();
+
         /// <summary>
-        /// The operator message; kept in the sale, so that each POS has its own.
+        /// The operator message of the last operation on each POS, so that two POS's messages do not mix.
         /// </summary>
         internal string sMessage
         {
             get
             {
-                return Sale == null ? "" : Sale.Message;
+                string s;
+                return messages.TryGetValue(cmn.sBusinessUnit + ";" + cmn.sPOS, out s) ? s : "";
             }
             set
             {
-                if (Sale == null)
-                {
-                    Sale = new Sale();
-                }
-                Sale.Message = value;
+                messages[cmn.sBusinessUnit + ";" + cmn.sPOS] = value;
             }
         }
 
@@ -549,7 +549,7 @@ namespace SylaRia
             {
                 return new Item[0];
             }
-            return Sale.Items;
+            return Array.ConvertAll(Sale.Items, it => it.Copy());
         }
 
         internal Item[] PreGetBonusByItems(decimal dDiscount)

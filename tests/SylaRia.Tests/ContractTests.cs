@@ -51,5 +51,25 @@ namespace SylaRia.Tests
                 Assert.All(pos.Server.Txs, t => Assert.Equal("C1", t.Contract));
             }
         }
+
+        [Fact]
+        public void ContractItemsPerPosInHundredths()
+        {
+            using (Pos pos = new Pos())
+            {
+                SylaRia lc = pos.Start();
+                SylaRia.POSServ p = lc.CreatePOSServ();
+                p.OrgUnit = "1";
+                p.BuisnessUnit = "1";
+                p.POS = "2";
+                Assert.Equal(-6, lc.ContractChequeItemsServ100("2559999999997", "C1", "K1", PurchaseTests.Items(lc, 10000m, 0m), p));
+                Assert.Equal("Карта не найдена", lc.GetMessageServ(p));
+                SylaRia.ArrayItems ai = PurchaseTests.Items(lc, 10000m, 0m);
+                ai.GetItemAt(0).SummDiscounted = 8000;
+                Assert.Equal(0, lc.ContractChequeItemsServ100(Card, "C1", "K2", ai, p));
+                Assert.Equal(1004m, pos.Balance(Card));
+                Assert.Equal(-7, lc.ContractReturnItemsServ100(Card, "C2", "R1", "K2", DateTime.Now, PurchaseTests.Items(lc, 10000m, 0m), p));
+            }
+        }
     }
 }

@@ -27,5 +27,30 @@ namespace SylaRia.Tests
                 Assert.Equal(931.05m, pos.Balance(Card));
             }
         }
+
+        [Fact]
+        public void DiscountedLinesInHundredthsCostTheirDiscountedSum()
+        {
+            using (Pos pos = new Pos())
+            {
+                SylaRia lc = pos.Start();
+                SylaRia.ArrayItems ai = PurchaseTests.Items(lc, 20000m, 0m);
+                ai.GetItemAt(0).SummDiscounted = 18000;
+                Assert.Equal(0, lc.DoPurchase100(Card, "1", ai));
+                Assert.Equal(900, lc.GetPoints100());
+                ai = PurchaseTests.Items(lc, 20000m, 0m);
+                ai.GetItemAt(0).Discount = 1000;
+                Assert.Equal(0, lc.DoPuschase100(Card, "2", ai));
+                Assert.Equal(900, lc.GetPoints100());
+                ai = PurchaseTests.Items(lc, 20000m, 0m);
+                ai.GetItemAt(0).SummDiscounted = 18000;
+                SylaRia.POSServ p = lc.CreatePOSServ();
+                p.OrgUnit = "1";
+                p.BuisnessUnit = "1";
+                p.POS = "2";
+                Assert.Equal(0, lc.DoPurchase100_2(Card, "3", ai, p));
+                Assert.Equal(900, lc.GetPoints100_2(p));
+            }
+        }
     }
 }

@@ -123,5 +123,30 @@ namespace SylaRia.Tests
                 Assert.Equal(0m, lc.GetMaxDiscount2("2550000000008", "3", 100m, a));
             }
         }
+
+        [Fact]
+        public void RepeatedItemReadsAndLastMessagesPerPos()
+        {
+            using (Pos pos = new Pos())
+            {
+                SylaRia lc = pos.Start();
+                SylaRia.POSServ a = Pos(lc, "1"), b = Pos(lc, "2");
+                Assert.Equal(118m, lc.GetMaxDiscountItems2(CardA, "1", PurchaseTests.Items(lc, 100m, 0m, 20m, 0m), a));
+                Assert.Equal(60m, lc.Cheque2(60m, a));
+                for (int i = 0; i < 2; i++)
+                {
+                    SylaRia.ArrayItems ai = (SylaRia.ArrayItems)lc.GetBonusByItems100_2(a);
+                    Assert.Equal(10000m, ai.GetItemAt(0).Summ);
+                    Assert.Equal(5000m, ai.GetItemAt(0).PaidByBonus);
+                }
+                Assert.Equal(100m, ((SylaRia.ArrayItems)lc.GetBonusByItems2(a)).GetItemAt(0).Summ);
+                Assert.Equal(200m, lc.GetMaxDiscount2(CardB, "1", 300m, b));
+                Assert.Equal(943m, lc.GetBalance2(CardA, a));
+                Assert.Equal("Баланс карты, баллов: 943", lc.GetMessageServ(a));
+                Assert.Contains("Можно списать баллов: 200", lc.GetMessage2(b));
+                Assert.Equal(-7, lc.CancelTransactionServ(CardA, "0", a));
+                Assert.Equal("Операция не найдена", lc.GetMessage2(a));
+            }
+        }
     }
 }
