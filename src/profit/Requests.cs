@@ -66,7 +66,7 @@ namespace profit
 
         public AuthResponse()
         {
-            Transaction = new Transaction();
+            Transaction = new DTransaction();
             CardInfo = new CollectionCtrl();
             FmtCardInfo = new CollectionCtrl();
             Cheque = new CollectionCtrl();
@@ -94,10 +94,6 @@ namespace profit
     [ComVisible(true)]
     public class DAuthResponse : AuthResponse, _DloyconAuthResponseData
     {
-        public DAuthResponse()
-        {
-            Transaction = new DTransaction();
-        }
         _DloyconTransaction _DloyconAuthResponseData.Transaction
         {
             get { return (DTransaction)Transaction; }

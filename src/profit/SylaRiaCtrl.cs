@@ -124,14 +124,14 @@ namespace profit
             newItem = new DCardInfoItem();
             newItem.Name = "AB";
             // Whole hundredths, as BNS in GetInfo_V1: 12.345 becomes "1234".
-            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
 
             newItem = new DCardInfoItem();
             newItem.Name = "BNS";
-            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
@@ -215,16 +215,15 @@ namespace profit
 
             newItem = new DCardInfoItem();
             newItem.Name = "AB";
-            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
 
             newItem = new DCardInfoItem();
             newItem.Name = "BNS";
-            // The double cast and int truncation give a whole number of hundredths. For example,
-            // 12.345 becomes 1234.
-            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+            // The int cast truncates to a whole number of hundredths. For example, 12.345 becomes 1234.
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
@@ -295,11 +294,10 @@ namespace profit
 
                     // The service reports amounts in currency units with fractions. Multiplying by
                     // 100 converts to hundredths, and the int cast truncates toward zero. For
-                    // example, 12.34 becomes 1234 and 12.349 becomes 1234. A double such as 0.29
-                    // times 100 gives 28.999999999999996, which truncates to 28. The 1000000 * 100
+                    // example, 12.34 becomes 1234 and 12.349 becomes 1234. The 1000000 * 100
                     // limit (100,000,000) is sent with action "get" and an empty receipt to query
                     // the available balance.
-                    Balance = (int)((double)lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
+                    Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
                     arsResponse.MaxChequePoints = (Balance).ToString();
 
                     // pm.Amount and Balance are both in hundredths. The points payment is accepted
@@ -485,17 +483,17 @@ namespace profit
             }
 
             lc.WriteLog("AuthPoints: Send Request");
-            // With cheque lines, the itemised request is sent. With none, the request Amount in
-            // hundredths is sent instead. Either way, action "get" returns points in currency
-            // units, which are then scaled to hundredths.
+            // With cheque lines, the itemised request is sent. With none, the request Amount is
+            // sent, converted from hundredths as the lines are. Either way, action "get" returns
+            // points in currency units, which are then scaled to hundredths.
             if (ChequeCount > 0)
             {
-                Balance = (int)((double)lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
+                Balance = (int)(lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
             }
             else
             {
                 int Amt = Convert.ToInt32(arqRequest.Amount);
-                Balance = (int)((double)lc.Cheque(arqRequest.ClientID, RECEIPT, Amt, "get") * 100);
+                Balance = (int)(lc.Cheque(arqRequest.ClientID, RECEIPT, (Decimal)(Amt / 100.0), "get") * 100);
             }
 
             lc.WriteLog("AuthPoints: Analize Response: " + Balance.ToString());
@@ -540,7 +538,7 @@ namespace profit
                 _DloyconCardInfoItem newItem;
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -557,28 +555,28 @@ namespace profit
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
                 // ChargedBonus is converted to hundredths. For example, 3.50 becomes 350.
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "AB";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -747,7 +745,7 @@ namespace profit
 
                     // Same balance query as in AuthPoints: action "get", an empty receipt and a
                     // 100,000,000 limit, scaled to hundredths.
-                    Balance = (int)((double)lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
+                    Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
                     arsResponse.MaxChequePoints = (Balance).ToString();
 
                     if (Balance >= Convert.ToInt32(pm.Amount))
@@ -911,12 +909,12 @@ namespace profit
             lc.WriteLog("AuthPoints_V1: Send Request");
             if (ChequeCount > 0)
             {
-                Balance = (int)((double)lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
+                Balance = (int)(lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
             }
             else
             {
                 int Amt = Convert.ToInt32(arqRequest.Amount);
-                Balance = (int)((double)lc.Cheque(arqRequest.ClientID, RECEIPT, Amt, "get") * 100);
+                Balance = (int)(lc.Cheque(arqRequest.ClientID, RECEIPT, (Decimal)(Amt / 100.0), "get") * 100);
             }
 
             lc.WriteLog("AuthPoints_V1: Analize Response: " + Balance.ToString());
@@ -954,7 +952,7 @@ namespace profit
                 _DloyconCardInfoItem newItem;
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -968,28 +966,28 @@ namespace profit
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "AB";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.ChargedBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.ChargedBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -1124,7 +1122,7 @@ namespace profit
             lc.WriteLog("GetInfo2 - 3");
             newItem = new CardInfoItem();
             newItem.Name = "BNS";
-            newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             arsResponse.CardInfo.AddItem(newItem);
@@ -1202,11 +1200,11 @@ namespace profit
             {
                 // A fixed receipt "1" is sent with action "get", so this call only queries points
                 // and does not save any transaction data.
-                Balance = (int)((double)lc.ChequeItems(irRequest.ClientID, "1", "get", Items) * 100);
+                Balance = (int)(lc.ChequeItems(irRequest.ClientID, "1", "get", Items) * 100);
             }
             else
             {
-                Balance = (int)((double)lc.Cheque(irRequest.ClientID, "1", 1000000 * 100, "get") * 100);
+                Balance = (int)(lc.Cheque(irRequest.ClientID, "1", 1000000 * 100, "get") * 100);
             }
 
             lc.lct.WriteLog("GetInfoResultBalanceRequest: " + Balance.ToString());
@@ -1302,7 +1300,7 @@ namespace profit
                 // with 0 or -151.
                 if (pm.PayMeans == "P")
                 {
-                    Balance = (int)((double)lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
+                    Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
                     arsResponse.MaxChequePoints = (Balance).ToString();
 
                     if (Balance >= Convert.ToInt32(pm.Amount))
@@ -1331,7 +1329,7 @@ namespace profit
 
                         newItem = new CardInfoItem();
                         newItem.Name = "BNS";
-                        newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                        newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                         newItem.Type = "S";
                         newItem.Relation = "T";
                         arsResponse.CardInfo.AddItem(newItem);
@@ -1413,12 +1411,12 @@ namespace profit
 
             if (Count > 0)
             {
-                Balance = (int)((double)lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
+                Balance = (int)(lc.ChequeItems(arqRequest.ClientID, RECEIPT, "get", Items) * 100);
             }
             else
             {
                 int Amt = Convert.ToInt32(arqRequest.Amount);
-                Balance = (int)((double)lc.Cheque(arqRequest.ClientID, RECEIPT, Amt, "get") * 100);
+                Balance = (int)(lc.Cheque(arqRequest.ClientID, RECEIPT, (Decimal)(Amt / 100.0), "get") * 100);
             }
 
             if (Balance >= 0)
@@ -1453,7 +1451,7 @@ namespace profit
                 CardInfoItem newItem;
                 newItem = new CardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -1547,7 +1545,7 @@ namespace profit
                     // The balance is queried with "get" before giving points back. A return paid
                     // in points therefore still fails with -151 when the current balance is below
                     // pm.Amount.
-                    Balance = (int)((double)lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
+                    Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
 
                     if (Balance >= Convert.ToInt32(pm.Amount))
                     {
@@ -1722,12 +1720,12 @@ namespace profit
                     // The original receipt and its stored date are passed so the service can tie
                     // the return to the sale. Str2DateTime receives the text written in
                     // "yyyy-MM-ddTHH:mm:ss" form by SaveTransactionData.
-                    Balance = (int)((double)lc.GoodsReturnItemsExt(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Items) * 100);
+                    Balance = (int)(lc.GoodsReturnItemsExt(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Items) * 100);
                 }
                 else
                 {
                     int Amt = Convert.ToInt32(arqRequest.Amount);
-                    Balance = (int)((double)lc.Refund(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Amt, "") * 100);
+                    Balance = (int)(lc.Refund(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), (Decimal)(Amt / 100.0), "") * 100);
                 }
             }
             else
@@ -1766,7 +1764,7 @@ namespace profit
                 _DloyconCardInfoItem newItem;
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -1780,7 +1778,7 @@ namespace profit
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.WriteoffBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.WriteoffBonus * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -1789,21 +1787,21 @@ namespace profit
                 newItem.Name = "BNS";
                 // The write-off is reported as a negative change in hundredths. For example, 2.50
                 // becomes -250.
-                newItem.Value = ((int)((double)(-tr.WriteoffBonus) * 100)).ToString();
+                newItem.Value = ((int)((-tr.WriteoffBonus) * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "AB";
-                newItem.Value = ((int)((double)(-tr.WriteoffBonus) * 100)).ToString();
+                newItem.Value = ((int)((-tr.WriteoffBonus) * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.WriteoffBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.WriteoffBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -1877,7 +1875,7 @@ namespace profit
                     lc.WriteLog("Refund_V1: Writeoff");
                     
 
-                    Balance = (int)((double)lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
+                    Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
 
                     if (Balance >= Convert.ToInt32(pm.Amount))
                     {
@@ -2045,12 +2043,12 @@ namespace profit
             {
                 if (ChequeCount > 0)
                 {
-                    Balance = (int)((double)lc.GoodsReturnItemsExt(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Items) * 100);
+                    Balance = (int)(lc.GoodsReturnItemsExt(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Items) * 100);
                 }
                 else
                 {
                     int Amt = Convert.ToInt32(arqRequest.Amount);
-                    Balance = (int)((double)lc.Refund(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), Amt, "") * 100);
+                    Balance = (int)(lc.Refund(arqRequest.ClientID, RECEIPT, Cheque, lc.Str2DateTime(Date), (Decimal)(Amt / 100.0), "") * 100);
                 }
             }
             else
@@ -2087,7 +2085,7 @@ namespace profit
                 _DloyconCardInfoItem newItem;
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)tr.Sale.Card.CardActiveBalance * 100)).ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
@@ -2101,28 +2099,28 @@ namespace profit
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.WriteoffBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.WriteoffBonus * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS";
-                newItem.Value = ((int)((double)(-tr.WriteoffBonus) * 100)).ToString();
+                newItem.Value = ((int)((-tr.WriteoffBonus) * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "AB";
-                newItem.Value = ((int)((double)(-tr.WriteoffBonus) * 100)).ToString();
+                newItem.Value = ((int)((-tr.WriteoffBonus) * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);
 
                 newItem = new DCardInfoItem();
                 newItem.Name = "BNS_DELAY";
-                newItem.Value = ((int)((double)tr.WriteoffBonus * 100)).ToString();
+                newItem.Value = ((int)(tr.WriteoffBonus * 100)).ToString();
                 newItem.Type = "C";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);

@@ -94,6 +94,11 @@ namespace SylaRia.Tests
                 Assert.Equal(-214, t.C.GetInfo("2559000000002", 0, t.C.CreateAuthResponse()));
                 arq.ClientID = "2559000000025";
                 Assert.Equal(-162, t.C.GetInfo_V1(arq, t.C.CreateAuthResponse()));
+                t.Pos.Server.FindCard(Card).Balance = 4.35m;
+                ars = t.C.CreateAuthResponse();
+                Assert.Equal(0, t.C.GetInfo(Card, 0, ars));
+                Assert.Equal("435", t.Item(ars.CardInfo, "AB", "S", "T"));
+                Assert.Equal("435", t.Item(ars.CardInfo, "BNS", "S", "T"));
             }
         }
 
@@ -136,9 +141,9 @@ namespace SylaRia.Tests
                 Assert.Equal(920m, t.Pos.Balance(Card));
                 Assert.Contains(ars.TransactionID + ";R1;", File.ReadAllText(Path.Combine(t.Pos.Dir, "tr.sav")));
                 Assert.Equal(0, t.C.AuthPoints_V1(t.Request("10000", "N", "0", null, null), t.C.CreateAuthResponse(), 0));
-                Assert.Equal(1420m, t.Pos.Balance(Card));
+                Assert.Equal(925m, t.Pos.Balance(Card));
                 Assert.Equal(0, t.C.AuthPoints_V1((object)t.Request("2000", "N", "0", "2000", "R3"), (object)t.C.CreateAuthResponse(), 0));
-                Assert.Equal(1421m, t.Pos.Balance(Card));
+                Assert.Equal(926m, t.Pos.Balance(Card));
 
                 AuthRequest arq = new AuthRequest();
                 arq.ClientID = Card;
@@ -159,7 +164,9 @@ namespace SylaRia.Tests
                 arq.AddExtension(ext);
                 Assert.Equal(0, t.C.AuthPoints(arq, ar));
                 Assert.Equal("L1", ar.Transaction.Location);
-                Assert.Equal(1423m, t.Pos.Balance(Card));
+                Assert.Equal(928m, t.Pos.Balance(Card));
+                t.C.Reverse((object)ar.Transaction);
+                Assert.Equal(926m, t.Pos.Balance(Card));
             }
         }
 
@@ -217,8 +224,9 @@ namespace SylaRia.Tests
                 Assert.Equal(0, t.C.Refund((object)rrq, (object)t.C.CreateRefundResponse()));
                 Assert.Equal(1005m, t.Pos.Balance(Card));
                 rrq.ClearChequeItems();
+                rrq.Amount = "5000";
                 Assert.Equal(0, t.C.Refund_V1((object)rrq, (object)t.C.CreateRefundResponse(), 0));
-                Assert.Equal(1000m, t.Pos.Balance(Card));
+                Assert.Equal(1002.5m, t.Pos.Balance(Card));
                 rrq.OrigID = "no-such-id";
                 Assert.Equal(-212, t.C.Refund(rrq, t.C.CreateRefundResponse()));
             }
