@@ -961,8 +961,7 @@ namespace SylaRia
             if (RKTransactInfo.Kind == 1 && summa < 0)
             {
                 summa *= -1;
-                // Discounts accumulate in this instance field across calls and are never reset in
-                // this class.
+                // Discounts accumulate in this instance field until the check's Kind 3 payment.
                 iRKDiscount += summa;
             }
             if (RKTransactInfo.Kind == 3)
@@ -973,6 +972,7 @@ namespace SylaRia
                 {
                     ret = lc.Cheque100(iRKDiscount);
                 }
+                iRKDiscount = 0;
             }
             if (ret >= 0)
             {

@@ -332,12 +332,14 @@ namespace SylaRia.Tests
         }
 
         [Fact]
-        public void RKeeperTransactionReadsTheCallersInfo()
+        public void RKeeperTransactionWritesOffEachChecksOwnDiscount()
         {
             Assert.Equal(0, Export.Transaction(900000000, Array(new RKTransactInfo { Kind = 1, Summa = -1000 })));
             Assert.Equal(1000m, f.Pos.Balance(Card));
             Assert.Equal(0, Export.Transaction(900000000, Array(new RKTransactInfo { Kind = 3, Summa = 10000, RKCheckB = 555 })));
             Assert.Equal(995m, f.Pos.Balance(Card));
+            Assert.Equal(0, Export.Transaction(900000000, Array(new RKTransactInfo { Kind = 3, Summa = 10000, RKCheckB = 556 })));
+            Assert.Equal(1000m, f.Pos.Balance(Card));
         }
     }
 }
