@@ -854,15 +854,7 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             decimal res = ContractChequeItems(sCardNumber, sContractNumber, sChequeNumber, itItems);
             if (res >= 0)
@@ -890,15 +882,7 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             decimal res = ContractReturnItems(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, itItems);
             if (res >= 0)
@@ -917,6 +901,22 @@ namespace SylaRia
             return (Convert.ToInt32(res));
         }
 
+        /// <summary>
+        /// Converts a cheque line's discount (percent) and discounted sum from hundredths; a line
+        /// without a discounted sum costs its sum less the discount.
+        /// </summary>
+        private static void Discount100(Item it)
+        {
+            it.Discount = (decimal)((double)it.Discount / 100);
+            if (it.SummDiscounted == 0)
+            {
+                it.SummDiscounted = it.Summ - it.Summ * it.Discount / 100;
+            }
+            else
+            {
+                it.SummDiscounted = (decimal)((double)it.SummDiscounted / 100);
+            }
+        }
         public int DoPurchase100(string sCardNumber, string sChequeNumber, object oaiItems)
         {
             ArrayItems aiItems = (ArrayItems)oaiItems;
@@ -936,15 +936,7 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
             if (res >= 0)
@@ -1064,15 +1056,7 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
 
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
@@ -1188,15 +1172,7 @@ namespace SylaRia
                 {
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             decimal res = lct.GoodsReturnItemsDiff(sCardNumber, sReturnNumber, sPurchaseNumber, dtPurchaseDate, itItems, pos);
             if (res >= 0)
@@ -1234,15 +1210,7 @@ namespace SylaRia
                 {
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             DateTime dtPurchaseDate = Str2DateTime(sPurchaseDate);
             decimal res = lct.GoodsReturnItemsDiff(sCardNumber, sReturnNumber, sPurchaseNumber, dtPurchaseDate, itItems, pos);
@@ -2444,10 +2412,6 @@ namespace SylaRia
                 sa[sa.Length - 1].Transaction = lct.Transaction;
                 saleArray = sa;
             }
-            if (res >= 0)
-            {
-                return (Convert.ToInt32(res));
-            }
             return (Convert.ToInt32(res));
         }
         public int ContractReturnItemsServ100(string sCardNumber, string sContractNumber, string sRetNumber, string sChequeNumber, DateTime dtDateTime, object oaiItems, object posObj)
@@ -2485,10 +2449,6 @@ namespace SylaRia
                 sa[sa.Length - 1].Sale = lct.Sale;
                 sa[sa.Length - 1].Transaction = lct.Transaction;
                 saleArray = sa;
-            }
-            if (res >= 0)
-            {
-                return (Convert.ToInt32(res));
             }
             return (Convert.ToInt32(res));
         }
@@ -2881,15 +2841,7 @@ namespace SylaRia
                     itItems[i].Summ = (decimal)((double)itItems[i].Summ / 100);
                 }
                 itItems[i].MinPayment = (decimal)((double)itItems[i].MinPayment / 100);
-                itItems[i].Discount = (decimal)((double)itItems[i].Discount / 100);
-                if (itItems[i].SummDiscounted == 0)
-                {
-                    itItems[i].SummDiscounted = itItems[i].Summ - itItems[i].Summ * itItems[i].Discount / 100;
-                }
-                else
-                {
-                    itItems[i].SummDiscounted = (decimal)((double)itItems[i].SummDiscounted / 100);
-                }
+                Discount100(itItems[i]);
             }
             int retVal = 0;
             decimal res = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
