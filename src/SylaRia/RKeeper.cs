@@ -1062,13 +1062,13 @@ namespace SylaRia
                         sXML = sXML.Substring(RKIndex + 11);
                         RKIndex = sXML.IndexOf("Price=\"");
                         sXML = sXML.Substring(RKIndex + 7);
-                        CurItem.Price = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));                        
+                        CurItem.Price = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));                        
                         RKIndex = sXML.IndexOf("Code=\"");
                         sXML = sXML.Substring(RKIndex + 6).Trim();
                         CurItem.Article = sXML.Substring(0, sXML.IndexOf("\""));
                         RKIndex = sXML.IndexOf("Qnt=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        CurItem.Quantity = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Quantity = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         CurItem.Summ = CurItem.Price * CurItem.Quantity;                        
                         LCArray.AddItem(CurItem);
                         RKIndex = sXML.IndexOf("<CheckLine ");
@@ -1080,7 +1080,7 @@ namespace SylaRia
                         sXML = sXML.Substring(RKIndex + 10);
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        iRKDiscSumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         // Only the running total is made positive, so mixed-sign discount values
                         // do not all add as absolute amounts.
                         if (iRKDiscSumm < 0)
@@ -1099,7 +1099,7 @@ namespace SylaRia
                         sXML = sXML.Substring(RKIndex + 4);
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        iRKDiscPaySumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        iRKDiscPaySumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         lc.lct.WriteLog(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("pay ");
                     }
@@ -1140,10 +1140,10 @@ namespace SylaRia
                         CurItem.Article = sXML.Substring(0, sXML.IndexOf("\""));
                         RKIndex = sXML.IndexOf("Price=\"");
                         sXML = sXML.Substring(RKIndex + 7);
-                        CurItem.Price = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Price = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("Qnt=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        CurItem.Quantity = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Quantity = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         CurItem.Summ = CurItem.Price * CurItem.Quantity;
                         LCArray.AddItem(CurItem);
                         RKIndex = sXML.IndexOf("<CheckLine ");
@@ -1155,7 +1155,7 @@ namespace SylaRia
                         sXML = sXML.Substring(RKIndex + 10);
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        iRKDiscSumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         if (iRKDiscSumm < 0)
                         {
                             iRKDiscSumm *= -1;
@@ -1169,7 +1169,7 @@ namespace SylaRia
                         sXML = sXML.Substring(RKIndex + 4);
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        iRKDiscPaySumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        iRKDiscPaySumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         lc.lct.WriteLog(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("pay ");
                     }
@@ -1215,10 +1215,10 @@ namespace SylaRia
                     {
                         RKIndex = sXML.IndexOf("Qnt=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        CurItem.Quantity = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Quantity = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("Price=\"");
                         sXML = sXML.Substring(RKIndex + 7);
-                        CurItem.Price = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Price = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("Code=\"");
                         sXML = sXML.Substring(RKIndex + 6).Trim();
                         CurItem.Article = sXML.Substring(0, sXML.IndexOf("\""));
@@ -1230,13 +1230,13 @@ namespace SylaRia
                     {
                         RKIndex = sXML.IndexOf("Price=\"");
                         sXML = sXML.Substring(RKIndex + 7);
-                        CurItem.Price = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Price = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("Code=\"");
                         sXML = sXML.Substring(RKIndex + 6).Trim();
                         CurItem.Article = sXML.Substring(0, sXML.IndexOf("\""));
                         RKIndex = sXML.IndexOf("Qnt=\"");
                         sXML = sXML.Substring(RKIndex + 5);
-                        CurItem.Quantity = lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                        CurItem.Quantity = lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                         CurItem.Summ = CurItem.Price * CurItem.Quantity;
                         LCArray.AddItem(CurItem);
                         RKIndex = sXML.IndexOf("<CheckLine ");
@@ -1250,7 +1250,7 @@ namespace SylaRia
                     sXML = sXML.Substring(RKIndex + 16);
                     RKIndex = sXML.IndexOf("Sum=\"");
                     sXML = sXML.Substring(RKIndex + 5);
-                    iRKDiscSumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                    iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                     RKIndex = sXML.IndexOf("<discount Name=\"");
                 }
                 // Here the sign is fixed once after summing, unlike the other two layouts.
@@ -1264,7 +1264,7 @@ namespace SylaRia
                     sXML = sXML.Substring(RKIndex + 10);
                     RKIndex = sXML.IndexOf("Sum=\"");
                     sXML = sXML.Substring(RKIndex + 5);
-                    iRKDiscPaySumm += lc.lct.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
+                    iRKDiscPaySumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                     lc.lct.WriteLog(sXML.Substring(0, sXML.IndexOf("\"")));
                     RKIndex = sXML.IndexOf("pay Name=\"");
                 }

@@ -858,19 +858,6 @@ namespace SylaRia
             return DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
         }
 
-        internal decimal Str2Decimal(string str)
-        {
-            try
-            {
-                string sSep = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
-                return (decimal)(Convert.ToDecimal(str.Replace(".", sSep)));
-            }
-            catch
-            {
-                return 0;
-            }
-        }
-
         private static string Decimal2StrPoint(decimal d)
         {
             return d.ToString(CultureInfo.InvariantCulture);
