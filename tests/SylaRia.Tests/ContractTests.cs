@@ -58,10 +58,7 @@ namespace SylaRia.Tests
             using (Pos pos = new Pos())
             {
                 SylaRia lc = pos.Start();
-                SylaRia.POSServ p = lc.CreatePOSServ();
-                p.OrgUnit = "1";
-                p.BuisnessUnit = "1";
-                p.POS = "2";
+                SylaRia.POSServ p = SeveralPosTests.Pos(lc, "2");
                 Assert.Equal(-6, lc.ContractChequeItemsServ100("2559999999997", "C1", "K1", PurchaseTests.Items(lc, 10000m, 0m), p));
                 Assert.Equal("Карта не найдена", lc.GetMessageServ(p));
                 SylaRia.ArrayItems ai = PurchaseTests.Items(lc, 10000m, 0m);

@@ -44,10 +44,7 @@ namespace SylaRia.Tests
                 Assert.Equal(900, lc.GetPoints100());
                 ai = PurchaseTests.Items(lc, 20000m, 0m);
                 ai.GetItemAt(0).SummDiscounted = 18000;
-                SylaRia.POSServ p = lc.CreatePOSServ();
-                p.OrgUnit = "1";
-                p.BuisnessUnit = "1";
-                p.POS = "2";
+                SylaRia.POSServ p = SeveralPosTests.Pos(lc, "2");
                 Assert.Equal(0, lc.DoPurchase100_2(Card, "3", ai, p));
                 Assert.Equal(900, lc.GetPoints100_2(p));
             }

@@ -10,7 +10,7 @@ namespace SylaRia.Tests
         const string CardB = "5259335000000001";
         const string EanB = "2559000000018";
 
-        static SylaRia.POSServ Pos(SylaRia lc, string pos)
+        internal static SylaRia.POSServ Pos(SylaRia lc, string pos)
         {
             SylaRia.POSServ p = lc.CreatePOSServ();
             p.OrgUnit = "1";
