@@ -1101,9 +1101,7 @@ namespace profit
 
             newItem = new CardInfoItem();
             newItem.Name = "AB";
-            // AB here is the raw CardActiveBalance in currency units, while BNS below is in
-            // hundredths. For example, 12.34 and 1234.
-            newItem.Value = tr.Sale.Card.CardActiveBalance.ToString();
+            newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
             newItem.Type = "S";
             newItem.Relation = "T";
             lc.WriteLog("GetInfo2 - 2");
@@ -1465,8 +1463,7 @@ namespace profit
 
                 newItem = new CardInfoItem();
                 newItem.Name = "AB";
-                // AB is the raw balance in currency units, while BNS above is in hundredths.
-                newItem.Value = tr.Sale.Card.CardActiveBalance.ToString();
+                newItem.Value = ((int)(tr.Sale.Card.CardActiveBalance * 100)).ToString();
                 newItem.Type = "S";
                 newItem.Relation = "T";
                 arsResponse.CardInfo.AddItem(newItem);

@@ -99,6 +99,9 @@ namespace SylaRia.Tests
                 Assert.Equal(0, t.C.GetInfo(Card, 0, ars));
                 Assert.Equal("435", t.Item(ars.CardInfo, "AB", "S", "T"));
                 Assert.Equal("435", t.Item(ars.CardInfo, "BNS", "S", "T"));
+                ar = new AuthResponse();
+                Assert.Equal(0, t.C.GetInfo(Card, 0, ref ar));
+                Assert.Equal("435", t.Item(ar.CardInfo, "AB", "S", "T"));
             }
         }
 
@@ -165,6 +168,7 @@ namespace SylaRia.Tests
                 Assert.Equal(0, t.C.AuthPoints(arq, ar));
                 Assert.Equal("L1", ar.Transaction.Location);
                 Assert.Equal(928m, t.Pos.Balance(Card));
+                Assert.Equal("92800", t.Item(ar.CardInfo, "AB", "S", "T"));
                 t.C.Reverse((object)ar.Transaction);
                 Assert.Equal(926m, t.Pos.Balance(Card));
             }
