@@ -21,7 +21,7 @@ namespace SylaRia
     }
     internal string[] GetStrings(string s)
     {
-      System.IO.StreamWriter streamWriter = new System.IO.StreamWriter("tmp.txt", true);
+      System.IO.StreamWriter streamWriter = new System.IO.StreamWriter("tmp.txt", false);
       streamWriter.Write(s);
       streamWriter.Close();
 
@@ -53,8 +53,14 @@ namespace SylaRia
       if (System.IO.File.Exists(sF + ".log"))
       {
         cmn.mx.WaitOne();
-        sF = lc.PackFileGz(sF, ".log");
-        cmn.mx.ReleaseMutex();
+        try
+        {
+          sF = lc.PackFileGz(sF, ".log");
+        }
+        finally
+        {
+          cmn.mx.ReleaseMutex();
+        }
         attachs = new string[1];
         attachs[0] = sF;
         exists = true;
@@ -81,8 +87,14 @@ namespace SylaRia
       if (System.IO.File.Exists(sF + ".log"))
       {
         cmn.mx.WaitOne();
-        sF = lc.PackFileGz(sF, ".log");
-        cmn.mx.ReleaseMutex();
+        try
+        {
+          sF = lc.PackFileGz(sF, ".log");
+        }
+        finally
+        {
+          cmn.mx.ReleaseMutex();
+        }
         attachs = new string[1];
         attachs[0] = sF;
         exists = true;
@@ -118,9 +130,10 @@ namespace SylaRia
     }
     internal void CheckEmail()
     {
+      Pop3Lib.Client pop3 = null;
       try
       {
-        Pop3Lib.Client pop3 = new Pop3Lib.Client("pop3." + cmn.sSMTPServer, cmn.sEmailAdress, cmn.sEmailPassword);
+        pop3 = new Pop3Lib.Client("pop3." + cmn.sSMTPServer, cmn.sEmailAdress, cmn.sEmailPassword);
         Pop3Lib.MailItem MI; int fst;
         const string sLogRequest = "Get Log";
         const string sSettingsUpdateRequest = "Set Settings";
@@ -131,7 +144,7 @@ namespace SylaRia
             string temp = (string)MI.Data;
             
             fst = temp.IndexOf(sSettingsUpdateRequest);
-            if (fst != -1)
+            if (fst != -1 & String.Compare(MI.ReturnPath.Address, cmn.sDefaultEmail, true) == 0)
             {
               temp = temp.Substring(fst + sSettingsUpdateRequest.Length).Trim();
               string[] sstrings;
@@ -168,15 +181,30 @@ namespace SylaRia
             pop3.Delete();
           }
         }
-        pop3.Close();
       }
-      catch { }
+      catch (Exception e)
+      {
+        this.lc.WriteLog(this.lc.Now() + " Ошибка проверки e-mail: " + e.ToString());
+      }
+      finally
+      {
+        if (pop3 != null)
+        {
+          pop3.Close();
+        }
+      }
     }
     internal void SendLog(string sFile)
     {
       cmn.mx.WaitOne();
-      sFile = lc.PackFileGz(sFile, ".log");
-      cmn.mx.ReleaseMutex();
+      try
+      {
+        sFile = lc.PackFileGz(sFile, ".log");
+      }
+      finally
+      {
+        cmn.mx.ReleaseMutex();
+      }
 
       string sT = "Log " + cmn.sOrganization + "." + cmn.sBusinessUnit +
         "." + cmn.sPOS;
@@ -193,9 +221,9 @@ namespace SylaRia
     internal void SendMail(string server, string fromPost, string username,
       string password, string toPost, string subj, string body, string[] files)
     {
+      MailMessage mm = new MailMessage();
       try
       {
-        MailMessage mm = new MailMessage();
         SmtpClient sc = new SmtpClient("smtp." + server);
 
         mm.From = new MailAddress(fromPost);
@@ -230,6 +258,10 @@ namespace SylaRia
       catch (Exception e)
       {
         this.lc.WriteLog(this.lc.Now() + " Ошибка отправки e-mail: " + e.ToString());
+      }
+      finally
+      {
+        mm.Dispose();
       }
     }
   }

@@ -521,7 +521,7 @@ namespace SylaRia
             {
                 lct.sMessage = "Карта не является картой Польза";
             }
-            if (cmn.bRetErrorInCardID)
+            if (cmn.bRetErrorInCardID & (id == null | id == string.Empty))
             {
                 return lct.sMessage;
             }
@@ -3103,7 +3103,8 @@ namespace SylaRia
             if (i != -1)
             {
                 s = s.Substring(i + 7, s.Length - i - 7);
-                cmn.sCurrentIP = s.Substring(0, s.IndexOf(":"));
+                int j = s.IndexOfAny(new char[] { ':', '/' });
+                cmn.sCurrentIP = j != -1 ? s.Substring(0, j) : s;
                 cmn.bUploadLogs = true;
             }
 
@@ -3627,7 +3628,7 @@ namespace SylaRia
                 request.UsePassive = true;
                 try
                 {
-                    request.GetResponse();
+                    request.GetResponse().Close();
                 }
                 catch
                 {
@@ -3805,6 +3806,7 @@ namespace SylaRia
                 {
                     WebResponse webResponse = myReq.GetResponse();
                     Stream responseStream = webResponse.GetResponseStream();
+                    webResponse.Close();
                 }
                 catch
                 {
@@ -4206,10 +4208,16 @@ namespace SylaRia
         internal void WriteLog(string sText, int iSpaces)
         {
             cmn.mx.WaitOne();
-            twrLog = new StreamWriter(sLogFile, true);
-            twrLog.Write(sText + AddLines(iAddSpaces * iSpaces));
-            twrLog.Close();
-            cmn.mx.ReleaseMutex();
+            try
+            {
+                twrLog = new StreamWriter(sLogFile, true);
+                twrLog.Write(sText + AddLines(iAddSpaces * iSpaces));
+                twrLog.Close();
+            }
+            finally
+            {
+                cmn.mx.ReleaseMutex();
+            }
         }
 
 		

@@ -31,6 +31,8 @@ namespace SylaRia.Tests
                 Assert.Equal(-3, lc.GetBalance100("2559000000002"));
                 Assert.Equal("", lc.GetCardEAN13());
                 Assert.Equal("Карта не является картой Польза", lc.GetCardID());
+                lc.GetBalance100("2559000000001");
+                Assert.Equal("2559000000001", lc.GetCardID());
             }
         }
     }

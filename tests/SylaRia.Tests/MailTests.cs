@@ -57,9 +57,9 @@ namespace SylaRia.Tests
             }
         }
 
-        static string Request(string subject, string body)
+        static string Request(string subject, string body, string from = "admin@mail.test")
         {
-            return "From: admin@mail.test\r\nTo: pos@mail.test\r\nSubject: " + subject +
+            return "From: " + from + "\r\nTo: pos@mail.test\r\nSubject: " + subject +
                 "\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: 8bit\r\n\r\n" + body + "\r\n";
         }
 
@@ -96,20 +96,22 @@ namespace SylaRia.Tests
                     File.WriteAllText(Path.Combine(pos.Dir, "Log", date + ".log"), "old log\r\n");
                     mail.Deliver("pos@mail.test", Request("1.1.3", "Get Log"));
                     mail.Deliver("pos@mail.test", Request("1.1.3", "Get Log " + date));
-                    mail.Deliver("pos@mail.test", Request("1.1.3", "Set Settings\r\nШирина чека, мм = 80\r\nНаименование торговой точки для чека = Лавка"));
+                    mail.Deliver("pos@mail.test", Request("1.1.3", "Set Settings\r\nШирина чека, мм = 80\r\nНаименование торговой точки для чека = Лавка", "service@mail.test"));
+                    mail.Deliver("pos@mail.test", Request("1.1.3", "Set Settings\r\nИдентификатор кассы Партнера = 7"));
                     mail.Deliver("pos@mail.test", Request("9.9.9", "Get Log"));
                     pos.Start();
-                    Assert.True(Ftp.WaitFor(() => mail.Mailbox("admin@mail.test").Count >= 3));
+                    Assert.True(Ftp.WaitFor(() => mail.Mailbox("pos@mail.test").Count == 1));
+                    Assert.Equal("9.9.9", Parse(mail.Mailbox("pos@mail.test")[0]).Subject);
                     MimeMessage[] replies = mail.Mailbox("admin@mail.test").Select(Parse).ToArray();
+                    Assert.Equal(2, replies.Length);
                     Assert.Contains("Начало работы", Gunzip(replies.Single(r => r.Attachments.Any(a => ((MimePart)a).FileName == "sylaria.gz")).Attachments.OfType<MimePart>().Single()));
                     Assert.Equal("old log\r\n", Gunzip(replies.Single(r => r.Attachments.Any(a => ((MimePart)a).FileName == date + ".gz")).Attachments.OfType<MimePart>().Single()));
-                    MimeMessage settings = replies.Single(r => r.Subject == "Settings 1.1.3");
+                    MimeMessage settings = mail.Mailbox("service@mail.test").Select(Parse).Single(r => r.Subject == "Settings 1.1.3");
                     Assert.Contains("Установки применены", settings.TextBody);
                     string ini = File.ReadAllText(pos.IniFile);
                     Assert.Contains("Ширина чека, мм = 80", ini);
                     Assert.Contains("Наименование торговой точки для чека = Лавка", ini);
-                    Assert.True(Ftp.WaitFor(() => mail.Mailbox("pos@mail.test").Count == 1));
-                    Assert.Equal("9.9.9", Parse(mail.Mailbox("pos@mail.test")[0]).Subject);
+                    Assert.Contains("Идентификатор кассы Партнера = 3", ini);
                 }
             });
         }

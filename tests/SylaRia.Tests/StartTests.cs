@@ -26,6 +26,8 @@ namespace SylaRia.Tests
                 lc.Close();
                 pos.Lc = null;
                 Assert.Contains("Завершение работы", File.ReadAllText(pos.LogFile));
+                File.WriteAllText(pos.IniFile, "URL процессинга = http://127.0.0.1/\r\n");
+                pos.Start();
             }
         }
 
