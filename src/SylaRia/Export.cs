@@ -145,6 +145,7 @@ namespace SylaRia
 			string sOut;
 			string sIn = Marshal.PtrToStringAnsi(InpBuf);
 			int retCode = rk.GetCardInfoEx(Card, Restaurant, UnitNo, ref answer, sIn, InpLen, InpKind, out sOut, out OutLen, out OutKind);
+			Marshal.FreeHGlobal(OutBuf);
 			OutBuf = Marshal.StringToHGlobalAnsi(sOut);
 			// OutLen and OutKind from rk are overwritten: the length becomes the character count
 			// of sOut, and the kind is always 0.
@@ -324,6 +325,7 @@ namespace SylaRia
 			}
 			string sOut;
 			int retCode = rk.TransactionsEx(Count, temp, s, InpKind, out sOut, out OutLen, out OutKind);
+			Marshal.FreeHGlobal(OutBuf);
 			OutBuf = Marshal.StringToHGlobalAnsi(sOut);
 			return retCode;
 		}
@@ -405,12 +407,11 @@ namespace SylaRia
 					tItem.Summ = tItem.Price * tItem.Quantity / 1000m;
 				}
 				// Discount amount to rate. Example: Summ 300, discount 30 gives SummDiscounted 270
-				// and Discount 30/300*10000 = 1000. Summ must be non-zero here, since decimal
-				// division by zero throws.
+				// and Discount 30/300*10000 = 1000. A line with a zero Summ gets rate 0.
 				if (iInPercent == 0)
 				{
 					tItem.SummDiscounted = tItem.Summ - tItems[idx].Discount;
-					tItem.Discount = Math.Round(tItems[idx].Discount / tItem.Summ * 10000m);
+					tItem.Discount = tItem.Summ == 0m ? 0m : Math.Round(tItems[idx].Discount / tItem.Summ * 10000m);
 				}
 				else
 				{
@@ -579,7 +580,7 @@ namespace SylaRia
 				}
 				// One unmanaged block holds iCount ItemsX structs in a row, at the same stride the
 				// callers use for input.
-				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(tItems[0]) * iCount);
+				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ItemsX)) * iCount);
 				long lItems = ipItems.ToInt64();
 				for (int i = 0; i < tItems.Length; i++)
 				{
@@ -628,7 +629,7 @@ namespace SylaRia
 					tItems[it].MinPayment = (int)(tItem.MinPayment * 100m);
 					tItems[it].PaidByBonus = (int)(tItem.PaidByBonus * 100m);
 				}
-				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(tItems[0]) * iCount);
+				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ItemsX)) * iCount);
 				long lItems = ipItems.ToInt64();
 				for (int i = 0; i < tItems.Length; i++)
 				{
@@ -673,7 +674,7 @@ namespace SylaRia
 					tItems[it].MinPayment = (int)(tItem.MinPayment * 100m);
 					tItems[it].PaidByBonus = (int)(tItem.PaidByBonus * 100m);
 				}
-				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(tItems[0]) * iCount);
+				ipItems = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ItemsLim)) * iCount);
 				long lItems = ipItems.ToInt64();
 				for (int i = 0; i < tItems.Length; i++)
 				{
@@ -845,7 +846,7 @@ namespace SylaRia
 		/// <summary>
 		/// Same two modes as GetMaxDiscountItemsExt but on a 1/100 percent scale. Example: Summ
 		/// 300, discount 30 gives Discount 10. Rate 10 gives SummDiscounted 270. There is no
-		/// fallback for a zero Summ here.
+		/// fallback from Price and Quantity for a zero Summ here.
 		/// </summary>
 		public static int GoodsReturnItemsExt(IntPtr ipCardNumber, IntPtr ipReturnNumber, IntPtr ipPurchaseNumber, IntPtr ipPurchaseDate, System.IntPtr ipItems, int iItemsCount, int iInPercent)
 		{
@@ -868,11 +869,11 @@ namespace SylaRia
 				tItem.Price = tItems[idx].Price;
 				tItem.Quantity = tItems[idx].Quantity;
 				tItem.Summ = tItems[idx].Summ;
-				// Summ must be non-zero in this branch, since decimal division by zero throws.
+				// A line with a zero Summ gets rate 0.
 				if (iInPercent == 0)
 				{
 					tItem.SummDiscounted = tItem.Summ - tItems[idx].Discount;
-					tItem.Discount = Math.Round(tItems[idx].Discount / tItem.Summ * 100m);
+					tItem.Discount = tItem.Summ == 0m ? 0m : Math.Round(tItems[idx].Discount / tItem.Summ * 100m);
 				}
 				else
 				{

@@ -922,7 +922,7 @@ namespace SylaRia
             // Within 30 seconds of a transaction, the slip text from that transaction is reused.
             if (sDiff.TotalSeconds < 30)
             {
-                if (sPrintInfo != string.Empty)
+                if (m_Structs.sPrintInfo != string.Empty)
                 {
                     rkInfo.PrintInfo = m_Structs.sPrintInfo;
                 }
@@ -931,9 +931,9 @@ namespace SylaRia
             {
                 if (m_Structs.sCardPAN != null & m_Structs.sCardPAN != string.Empty)
                 {
-                    // Only the last 4 of the first 16 PAN digits are printed. Substring throws if
-                    // the PAN is shorter than 16 characters.
-                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + "************" + m_Structs.sCardPAN.Substring(12, 4) + lc.NextLine();
+                    // Only the last 4 of the first 16 PAN digits are printed; of a shorter PAN,
+                    // its last 4.
+                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + "************" + m_Structs.sCardPAN.Substring(Math.Min(12, m_Structs.sCardPAN.Length - 4), 4) + lc.NextLine();
                 }
                 else
                 {
@@ -948,12 +948,12 @@ namespace SylaRia
         {
             string sCardNumber = GenCardNumber(Card.ToString());
             RKTransactInfo RKTransactInfo = Info;
-            lc.lct.WriteLog("Transaction");
             if (lc == null)
             {
                 lc = new SylaRia();
                 lc.Init();
             }
+            lc.lct.WriteLog("Transaction");
             int ret = 0;
             int summa = (int)RKTransactInfo.Summa;
             lc.lct.WriteLog("Transaction Kind: " + RKTransactInfo.Kind.ToString() + " Summa: " + summa.ToString());
@@ -1027,10 +1027,8 @@ namespace SylaRia
                 {
                     lc.lct.WriteLog("USC");
                     int RKIndex = sXML.IndexOf(" OPERATION_DETAIL_ID=\"");
-                    // In this branch sChequeNum stays empty, so the saved record has an empty
-                    // cheque number and WriteTransactions drops it.
-                    string sCheque = sXML.Substring(RKIndex + 9);
-                    sChequeNum = "";
+                    string sCheque = sXML.Substring(RKIndex + 22);
+                    sChequeNum = sCheque.Substring(0, sCheque.IndexOf("\""));
                     RKIndex = sXML.IndexOf("<Sysparams RestCode=\"");
                     if (RKIndex != -1)
                     {
@@ -1081,14 +1079,13 @@ namespace SylaRia
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
                         iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
-                        // Only the running total is made positive, so mixed-sign discount values
-                        // do not all add as absolute amounts.
-                        if (iRKDiscSumm < 0)
-                        {
-                            iRKDiscSumm *= -1;
-                        }
                         lc.lct.WriteLog("Discount = " + sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("<discount ");
+                    }
+                    // The sign is fixed once after summing, as in the R-Keeper 7 layout.
+                    if (iRKDiscSumm < 0)
+                    {
+                        iRKDiscSumm *= -1;
                     }
                     // "pay " matches any text containing that substring; each Sum found adds to
                     // the paid amount.
@@ -1156,12 +1153,12 @@ namespace SylaRia
                         RKIndex = sXML.IndexOf("Sum=\"");
                         sXML = sXML.Substring(RKIndex + 5);
                         iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
-                        if (iRKDiscSumm < 0)
-                        {
-                            iRKDiscSumm *= -1;
-                        }
                         lc.lct.WriteLog("Discount = " + sXML.Substring(0, sXML.IndexOf("\"")));
                         RKIndex = sXML.IndexOf("<discount ");
+                    }
+                    if (iRKDiscSumm < 0)
+                    {
+                        iRKDiscSumm *= -1;
                     }
                     RKIndex = sXML.IndexOf("pay ");
                     while (RKIndex != -1)
@@ -1253,7 +1250,7 @@ namespace SylaRia
                     iRKDiscSumm += lc.Str2Decimal(sXML.Substring(0, sXML.IndexOf("\"")));
                     RKIndex = sXML.IndexOf("<discount Name=\"");
                 }
-                // Here the sign is fixed once after summing, unlike the other two layouts.
+                // The sign is fixed once after summing.
                 if (iRKDiscSumm < 0)
                 {
                     iRKDiscSumm *= -1;
@@ -1368,7 +1365,7 @@ namespace SylaRia
                 string sCard = "";
                 if (rkData.sCardPAN != null & rkData.sCardPAN != string.Empty)
                 {
-                    sCard = "************" + rkData.sCardPAN.Substring(12, 4);
+                    sCard = "************" + rkData.sCardPAN.Substring(Math.Min(12, rkData.sCardPAN.Length - 4), 4);
                 }
                 else
                 {
@@ -1632,9 +1629,9 @@ namespace SylaRia
         }
         
         /// <summary>
-        /// Parses the receipt with XmlTextReader, posts it, and builds the slip. It returns -99 on
-        /// parse setup failure, -1 for an uncached card, points times 100 on success, or the
-        /// service code.
+        /// Parses the receipt with XmlTextReader, posts it, and builds the slip. It returns -99 when
+        /// the receipt can't be parsed, -1 for an uncached card, points times 100 on success, or
+        /// the service code.
         /// </summary>
         public int ParseAndExecEx(string sXML, out int iDiscCode)
         {
@@ -1665,38 +1662,47 @@ namespace SylaRia
             string sCard = "";
             
             lc.lct.WriteLog("Try parse xml");
-            while (reader2.Read())
+            long Card;
+            // A malformed receipt, or one without a numeric card attribute, is the -99 parse
+            // error.
+            try
             {
-                if (reader2.NodeType == XmlNodeType.Element)
+                while (reader2.Read())
                 {
-                    // Empty elements are not added to the path, since no end tag will remove them.
-                    // Their attributes are still parsed with the parent's path.
-                    if (!reader2.IsEmptyElement)
+                    if (reader2.NodeType == XmlNodeType.Element)
                     {
-                        sFullPath = sFullPath + "<" + reader2.Name + ">";
-                    }
-                    while (reader2.MoveToNextAttribute()) 
-                    {
-                        Parse6_105(sFullPath, reader2.Name, reader2.Value, ref sCard, ref sChequeNumber, ref LCArray, ref chequeSumm, ref discSumm, ref LCItem);
+                        // Empty elements are not added to the path, since no end tag will remove
+                        // them. Their attributes are still parsed with the parent's path.
+                        if (!reader2.IsEmptyElement)
+                        {
+                            sFullPath = sFullPath + "<" + reader2.Name + ">";
+                        }
+                        while (reader2.MoveToNextAttribute()) 
+                        {
+                            Parse6_105(sFullPath, reader2.Name, reader2.Value, ref sCard, ref sChequeNumber, ref LCArray, ref chequeSumm, ref discSumm, ref LCItem);
 
+                        }
                     }
-                }
-                else
-                {
-                    if (reader2.NodeType == XmlNodeType.EndElement)
+                    else
                     {
-                        // Drops the trailing "<name>", which is the name plus two characters.
-                        sFullPath = sFullPath.Substring(0, (sFullPath.Length - (reader2.Name.Length + 2)));
+                        if (reader2.NodeType == XmlNodeType.EndElement)
+                        {
+                            // Drops the trailing "<name>", which is the name plus two characters.
+                            sFullPath = sFullPath.Substring(0, (sFullPath.Length - (reader2.Name.Length + 2)));
+                        }
                     }
                 }
+                // The last item has no following line to flush it, so it is added here.
+                if (LCItem != null)
+                {
+                    LCArray.AddItem(LCItem);
+                }
+                Card = Convert.ToInt64(sCard);
             }
-            // The last item has no following line to flush it, so it is added here.
-            if (LCItem != null)
+            catch
             {
-                LCArray.AddItem(LCItem);
+                return -99;
             }
-            // Throws if the receipt had no card attribute or a non-numeric one.
-            long Card = Convert.ToInt64(sCard);
             RKData rkData;
             if (!FindDataByCard(Card, out rkData))
             {
@@ -1734,7 +1740,7 @@ namespace SylaRia
                 string sCrd = "";
                 if (rkData.sCardPAN != null & rkData.sCardPAN != string.Empty)
                 {
-                    sCrd = "************" + rkData.sCardPAN.Substring(12, 4);
+                    sCrd = "************" + rkData.sCardPAN.Substring(Math.Min(12, rkData.sCardPAN.Length - 4), 4);
                 }
                 else
                 {

@@ -127,6 +127,10 @@ namespace SylaRia.Tests
             Assert.Equal(49500, Export.GetMaxDiscount(A(Card), A("E1"), 50000));
             Assert.Equal(10000, Export.Cheque(10000));
             Assert.Equal(2000, Export.GetPoints());
+            IntPtr none;
+            Assert.Equal(0, Export.GetBonusByItemsExt(out none));
+            Export.GetBonusByItems();
+            Export.GetBonusByItemsLim();
             Assert.Contains("Списано баллов", S(Export.GetPrint()));
             Assert.Contains("Списано баллов: 100", S(Export.GetMessage()));
             Assert.Equal(Card, S(Export.GetCardEAN13()));
@@ -168,6 +172,7 @@ namespace SylaRia.Tests
             Assert.Equal(20000, lim[0].Summ);
             Assert.Equal(26700, Export.GetMaxDiscountItemsExt(A(Card), A("I3"), Array(X(1, 30000, 3000, 0)), 1, 0));
             Assert.Equal(26700, Export.GetMaxDiscountItemsExt(A(Card), A("I3"), Array(X(1, 30000, 1000, 0)), 1, 1));
+            Assert.Equal(26700, Export.GetMaxDiscountItemsExt(A(Card), A("I3"), Array(X(1, 30000, 3000, 0), X(2, 0, 0, 0)), 2, 0));
             Assert.Equal(20000, Export.GetMaxDiscountLim(A(Card), A("I4"), Array(L(1, 30000, 10000)), 1));
             Assert.Equal(0, Export.DoPurchaseX(A(Card), A("D1"), Array(X(1, 40000, 0, 0), X(2, 40000, 0, 0)), 2));
             Assert.Equal(897.5m, f.Pos.Balance(Card));
@@ -176,6 +181,7 @@ namespace SylaRia.Tests
             Assert.Equal(500, Export.GoodsReturnItemsX(A(Card), A("V2"), A("D1"), A(Today()), Array(X(1, 10000, 0, 0)), 1));
             Assert.Equal(450, Export.GoodsReturnItemsExt(A(Card), A("V3"), A("D1"), A(Today()), Array(X(1, 10000, 1000, 0)), 1, 0));
             Assert.Equal(450, Export.GoodsReturnItemsExt(A(Card), A("V4"), A("D1"), A(Today()), Array(X(1, 10000, 10, 0)), 1, 1));
+            Assert.Equal(0, Export.GoodsReturnItemsExt(A(Card), A("V7"), A("D1"), A(Today()), Array(X(2, 0, 0, 0)), 1, 0));
             Assert.Equal(878.5m, f.Pos.Balance(Card));
             using (Pos pos2 = new Pos(false, "URL процессинга = http://127.0.0.1:" + f.Pos.Port + "/", "Идентификатор кассы Партнера = 2"))
             {
@@ -238,6 +244,8 @@ namespace SylaRia.Tests
             Assert.Equal(1, ex.Locked);
             Assert.Contains("Карта не активна", ex.DopInfo);
 
+            Assert.Contains("************0002", CardInfoEx(40000000000002).PrintInfo);
+
             f.Pos.Server.Stop();
             ex = CardInfoEx(2550000000008);
             Assert.Equal(0, ex.Locked);
@@ -283,6 +291,10 @@ namespace SylaRia.Tests
             Assert.Contains("уже был проведен", answer);
             Assert.Contains("уже был проведен", CardInfoEx(2559000000001).ScreenInfo);
             Assert.DoesNotContain("уже был проведен", CardInfoEx(2559000000001).ScreenInfo);
+            Assert.Equal(1, TransactionsEx("<CHECK NUMBER=\"778\">", out answer, out kind));
+            Assert.Contains("распарсить", answer);
+            Assert.Equal(1, TransactionsEx("<CHECK NUMBER=\"779\"/>", out answer, out kind));
+            Assert.Contains("распарсить", answer);
         }
 
         static int CheckInfoL(uint account, string receipt)
@@ -303,23 +315,25 @@ namespace SylaRia.Tests
             uint account = CardInfoL(2559000000001).CardNumber;
             Assert.Equal(0, CheckInfoL(account,
                 "<?xml version=\"1.0\" encoding=\"windows-1251\"?><Check OPERATION_DETAIL_ID=\"9\"><CheckLine Price=\"100\" Code=\"A1\" Qnt=\"2\"/>" +
-                "<discount Sum=\"-10\"/><pay Sum=\"190\"/></Check>"));
-            Assert.Equal(999.5m, f.Pos.Balance(Card));
+                "<discount Sum=\"-10\"/><discount Sum=\"-20\"/><pay Sum=\"170\"/></Check>"));
+            Assert.Equal(978.5m, f.Pos.Balance(Card));
             Assert.Equal(0, CheckInfoL(account,
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Check Number=\"708\"><CheckLine Price=\"100\" Code=\"A1\" Qnt=\"1\"/>" +
                 "<discount Name=\"points\" Sum=\"-10\"/><pay Name=\"cash\" Sum=\"90\"/></Check>"));
-            Assert.Equal(994m, f.Pos.Balance(Card));
+            Assert.Equal(973m, f.Pos.Balance(Card));
             Assert.Equal(0, CheckInfoL(account,
                 "<Check Number=\"707\"><CheckLine Code=\"A1\" Price=\"100\" Qnt=\"2\"/><discount Sum=\"-20\"/><pay Sum=\"180\"/></Check>"));
-            Assert.Equal(983m, f.Pos.Balance(Card));
+            Assert.Equal(962m, f.Pos.Balance(Card));
             Assert.Contains("Начислено баллов: 9\r\n", Message(true, account).sMessage);
             Assert.Equal(1, CheckInfoL(12345, "<Check Number=\"709\"/>"));
 
             IntPtr info = Array(new RKTransactInfoL { Kind = 3, Summa = -18000, RKCheckB = 707 });
             Assert.Equal(0, Export.TransactionL((int)account, info));
-            Assert.Equal(994m, f.Pos.Balance(Card));
+            Assert.Equal(973m, f.Pos.Balance(Card));
             Assert.Equal(0, Export.TransactionL((int)account, info));
-            Assert.Equal(994m, f.Pos.Balance(Card));
+            Assert.Equal(973m, f.Pos.Balance(Card));
+            Assert.Equal(0, Export.TransactionL((int)account, Array(new RKTransactInfoL { Kind = 3, Summa = -17000, RKCheckB = 9 })));
+            Assert.Equal(994.5m, f.Pos.Balance(Card));
         }
 
         [Fact]
