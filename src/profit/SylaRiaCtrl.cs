@@ -15,11 +15,10 @@ namespace profit
     public class SylaRiaCtrl : _Dloycon, ISylaRiaCtrl
     {
         /// <summary>
-        /// The transaction log file has a relative name, so it resolves against the process's
-        /// current directory and not the work directory passed to Initialize. A file written under
-        /// one current directory is not found by returns made under another.
+        /// The transaction log file; Initialize puts it in the work directory, Init leaves it in
+        /// the process's current directory.
         /// </summary>
-        const string sTransactFile = "tr.sav";
+        string sTransactFile = "tr.sav";
 
         public string ConnectionString { get; set; }
         public string Terminal { get; set; }
@@ -73,6 +72,10 @@ namespace profit
         public int Initialize(string sWorkDir)
         {
             if (lc == null) {
+                if (!String.IsNullOrEmpty(sWorkDir))
+                {
+                    sTransactFile = System.IO.Path.Combine(sWorkDir, "tr.sav");
+                }
                 lc = new SylaRia.SylaRia();
                 lc.Initialize(sWorkDir);
                 lc.WriteLog("Initialize");                
@@ -81,14 +84,15 @@ namespace profit
         }
 
         /// <summary>
-        /// Closes the service object but leaves lc assigned. Init or Initialize called afterwards
-        /// will therefore not create a new one. Calling this before either initializer throws
+        /// Closes the service object and clears lc, so Init or Initialize called afterwards
+        /// creates a new one. Calling this before either initializer throws
         /// NullReferenceException.
         /// </summary>
         public int Finalize()
         {
             lc.WriteLog("Finalize");
             lc.Close();
+            lc = null;
             return 0;
         }
 
@@ -99,17 +103,23 @@ namespace profit
         public int GetInfo(string ClientID, int ClientIDType, _DloyconAuthResponseData arsResponse)
         {
             lc.WriteLog("GetInfo: Begin");
-            // GetBalance100 returns hundredths, or a negative code. Codes -2 and -3 are translated
-            // to this component's -258 and -214. Other negative values do not cause a return, and
-            // execution continues to the card data.
+            // GetBalance100 returns hundredths, or a negative code. Codes -1, -2 and -3 are
+            // translated as in GetInfo_V1, and any other code to -991.
             int Balance = lc.GetBalance100(ClientID);
             lc.WriteLog("GetInfo: GetBalance = " + Balance.ToString());
             if (Balance < 0)
             {
                 switch (Balance)
                 {
+                    case -1:
+                        if (!lc.IsCardActive())
+                        {
+                            return -162;
+                        }
+                        return -991;
                     case -2: return -258;
                     case -3: return -214;
+                    default: return -991;
                 }
             }
 
@@ -407,9 +417,7 @@ namespace profit
                 {
                     if (pm.PayMeans == "N")
                     {
-                        // FullPayed is overwritten rather than summed, so with several "N"
-                        // payments only the last one's amount reaches the accrual call.
-                        FullPayed = Convert.ToInt32(pm.Amount);
+                        FullPayed += Convert.ToInt32(pm.Amount);
                         CurPayed += Convert.ToInt32(pm.Amount);
                     }
                     else
@@ -844,7 +852,7 @@ namespace profit
                 {
                     if (pm.PayMeans == "N")
                     {
-                        FullPayed = Convert.ToInt32(pm.Amount);
+                        FullPayed += Convert.ToInt32(pm.Amount);
                         CurPayed += Convert.ToInt32(pm.Amount);
                     }
                     else
@@ -1085,11 +1093,12 @@ namespace profit
             if (Balance < 0) {
                 switch (Balance)
                 {
-                    // In this overload, -1 and -2 are both reported as 1 and -3 as -214. Other
-                    // negative codes continue to the card data.
+                    // In this overload, -1 and -2 are both reported as 1, -3 as -214 and any
+                    // other code as -991.
                     case -1: return 1;
                     case -2: return 1;
                     case -3: return -214;
+                    default: return -991;
                 }            
             }
 
@@ -1356,7 +1365,7 @@ namespace profit
                 {
                     if (pm.PayMeans == "N")
                     {
-                        FullPayed = Convert.ToInt32(pm.Amount);
+                        FullPayed += Convert.ToInt32(pm.Amount);
                         CurPayed += Convert.ToInt32(pm.Amount);
                     }
                     else
@@ -1539,12 +1548,11 @@ namespace profit
                 {
                     lc.WriteLog("Refund: Writeoff");
 
-                    // The balance is queried with "get" before giving points back. A return paid
-                    // in points therefore still fails with -151 when the current balance is below
-                    // pm.Amount.
+                    // The balance is queried with "get" before giving points back; only a failed
+                    // query answers -151.
                     Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
 
-                    if (Balance >= Convert.ToInt32(pm.Amount))
+                    if (Balance >= 0)
                     {
                         SylaRia.Transaction tr = lc.GetTransaction();
 
@@ -1641,7 +1649,7 @@ namespace profit
                 {
                     if (pm.PayMeans == "N")
                     {
-                        FullPayed = Convert.ToInt32(pm.Amount);
+                        FullPayed += Convert.ToInt32(pm.Amount);
                         CurPayed += Convert.ToInt32(pm.Amount);
                     }
                     else
@@ -1874,7 +1882,7 @@ namespace profit
 
                     Balance = (int)(lc.Cheque(arqRequest.ClientID, "", 1000000 * 100, "get") * 100);
 
-                    if (Balance >= Convert.ToInt32(pm.Amount))
+                    if (Balance >= 0)
                     {
                         SylaRia.Transaction tr = lc.GetTransaction();
 
@@ -1968,7 +1976,7 @@ namespace profit
                 {
                     if (pm.PayMeans == "N")
                     {
-                        FullPayed = Convert.ToInt32(pm.Amount);
+                        FullPayed += Convert.ToInt32(pm.Amount);
                         CurPayed += Convert.ToInt32(pm.Amount);
                     }
                     else

@@ -94,6 +94,10 @@ namespace SylaRia.Tests
                 Assert.Equal(-214, t.C.GetInfo("2559000000002", 0, t.C.CreateAuthResponse()));
                 arq.ClientID = "2559000000025";
                 Assert.Equal(-162, t.C.GetInfo_V1(arq, t.C.CreateAuthResponse()));
+                Assert.Equal(-162, t.C.GetInfo("2559000000025", 0, t.C.CreateAuthResponse()));
+                Assert.Equal(-991, t.C.GetInfo("2559000000094", 0, t.C.CreateAuthResponse()));
+                ar = new AuthResponse();
+                Assert.Equal(-991, t.C.GetInfo("2559000000094", 0, ref ar));
                 t.Pos.Server.FindCard(Card).Balance = 4.35m;
                 ars = t.C.CreateAuthResponse();
                 Assert.Equal(0, t.C.GetInfo(Card, 0, ars));
@@ -171,6 +175,14 @@ namespace SylaRia.Tests
                 Assert.Equal("92800", t.Item(ar.CardInfo, "AB", "S", "T"));
                 t.C.Reverse((object)ar.Transaction);
                 Assert.Equal(926m, t.Pos.Balance(Card));
+
+                _DloyconAuthRequestData two = t.Request("2000", "N", "500", "2000", "R5");
+                _DloyconPaymentItem second = t.C.CreatePaymentItem();
+                second.PayMeans = "N";
+                second.Amount = "500";
+                two.AddPaymentItem(second);
+                Assert.Equal(0, t.C.AuthPoints(two, t.C.CreateAuthResponse()));
+                Assert.Equal(916.5m, t.Pos.Balance(Card));
             }
         }
 
@@ -231,6 +243,13 @@ namespace SylaRia.Tests
                 rrq.Amount = "5000";
                 Assert.Equal(0, t.C.Refund_V1((object)rrq, (object)t.C.CreateRefundResponse(), 0));
                 Assert.Equal(1002.5m, t.Pos.Balance(Card));
+                DPaymentItem points = new DPaymentItem();
+                points.PayMeans = "P";
+                points.Amount = "200000";
+                rrq.AddPaymentItem(points);
+                Assert.Equal(0, t.C.Refund(rrq, t.C.CreateRefundResponse()));
+                Assert.Equal(0, t.C.Refund_V1(rrq, t.C.CreateRefundResponse(), 0));
+                rrq.ClearPaymentItems();
                 rrq.OrigID = "no-such-id";
                 Assert.Equal(-212, t.C.Refund(rrq, t.C.CreateRefundResponse()));
             }
