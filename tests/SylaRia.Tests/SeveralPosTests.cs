@@ -118,6 +118,8 @@ namespace SylaRia.Tests
                 Assert.Equal(9900, lc.GetMaxDiscount100_2(CardB, "1", 10000, b));
                 Assert.Equal(-10m, lc.GetMaxDiscountItems2(CardA, "2", PurchaseTests.Items(lc, 100m, 0m), a));
                 Assert.Equal(99m, lc.GetMaxDiscountItems2(CardA, "2", PurchaseTests.Items(lc, 100m, 0m), a));
+                Assert.Equal(-10, lc.GetMaxDiscountItems100_2(CardB, "2", PurchaseTests.Items(lc, 10000m, 0m), b));
+                Assert.Equal(9900, lc.GetMaxDiscountItems100_2(CardB, "2", PurchaseTests.Items(lc, 10000m, 0m), b));
                 Assert.Equal(20m, lc.Cheque2(20m, a));
                 Assert.Equal(1000, lc.Cheque100_2(1000, b));
                 Assert.Equal(0m, lc.GetMaxDiscount2("2550000000008", "3", 100m, a));
