@@ -1,10 +1,8 @@
 using System;
 using System.Xml;
 using System.Text;
-using global::System.Reflection;
-using global::System.IO;
-using global::System.Runtime.CompilerServices;
-using global::System.Threading;
+using System.IO;
+using System.Threading;
 
 namespace SylaRia
 {
@@ -180,11 +178,11 @@ namespace SylaRia
         {
             RKMoveTransactions();
             
-            string[] strArray = new string[0];
+            string[] sLines = new string[0];
             string str;
             if (File.Exists(sTransactionFile))
             {
-                global::System.IO.TextReader textReader = new StreamReader(sTransactionFile);
+                TextReader textReader = new StreamReader(sTransactionFile);
                 while (true)
                 {
                     str = textReader.ReadLine();
@@ -194,39 +192,39 @@ namespace SylaRia
                     }
                     // The array grows by one on every line, so reading costs quadratic time in the
                     // line count.
-                    string[] strArray2 = new string[strArray.Length + 1];
-                    strArray.CopyTo(strArray2, 0);
-                    strArray = strArray2;
-                    strArray[strArray.Length - 1] = str;
+                    string[] sLines1 = new string[sLines.Length + 1];
+                    sLines.CopyTo(sLines1, 0);
+                    sLines = sLines1;
+                    sLines[sLines.Length - 1] = str;
                 }
                 textReader.Close();
             }
             // Line format is cheque;card;transaction;date. A line with fewer separators leaves the
             // leading fields null and puts the rest in sDate.
-            RKStTransaction[] storage = new RKStTransaction[strArray.Length];
-            for (int num2 = 0; num2 < strArray.Length; num2++)
+            RKStTransaction[] storage = new RKStTransaction[sLines.Length];
+            for (int i = 0; i < sLines.Length; i++)
             {
-                str = strArray[num2];
-                storage[num2] = new RKStTransaction();
+                str = sLines[i];
+                storage[i] = new RKStTransaction();
                 int index = str.IndexOf(";");
                 if (index != -1)
                 {
-                    storage[num2].sChequeNumber = str.Substring(0, index);
+                    storage[i].sChequeNumber = str.Substring(0, index);
                     str = str.Remove(0, index + 1);
                 }
                 index = str.IndexOf(";");
                 if (index != -1)
                 {
-                    storage[num2].sCardNumber = str.Substring(0, index);
+                    storage[i].sCardNumber = str.Substring(0, index);
                     str = str.Remove(0, index + 1);
                 }
                 index = str.IndexOf(";");
                 if (index != -1)
                 {
-                    storage[num2].sTransaction = str.Substring(0, index);
+                    storage[i].sTransaction = str.Substring(0, index);
                     str = str.Remove(0, index + 1);
                 }
-                storage[num2].sDate = str;
+                storage[i].sDate = str;
             }
             return storage;
         }
@@ -237,13 +235,13 @@ namespace SylaRia
         internal void WriteTransactions(RKStTransaction[] tr)
         {
             StreamWriter streamWriter = new StreamWriter(sTransactionFile,false);
-            for (int num2 = 0; num2 < tr.Length; num2++)
+            for (int i = 0; i < tr.Length; i++)
             {
                 // Non-short-circuit & evaluates both comparisons, which has no effect here because
                 // both are plain string compares.
-                if (tr[num2].sChequeNumber != string.Empty & tr[num2].sTransaction != string.Empty)
+                if (tr[i].sChequeNumber != string.Empty & tr[i].sTransaction != string.Empty)
                 {
-                    streamWriter.WriteLine(tr[num2].sChequeNumber + ";" + tr[num2].sCardNumber + ";" + tr[num2].sTransaction + ";" + tr[num2].sDate);
+                    streamWriter.WriteLine(tr[i].sChequeNumber + ";" + tr[i].sCardNumber + ";" + tr[i].sTransaction + ";" + tr[i].sDate);
                 }
             }
             streamWriter.Close();
@@ -273,11 +271,11 @@ namespace SylaRia
         {
             RKStTransaction[] storage = this.ReadTransactions();
             RKStTransaction result = new RKStTransaction();
-            for (int num2 = 0; num2 < storage.Length; num2++)
+            for (int i = 0; i < storage.Length; i++)
             {
-                if (storage[num2].sChequeNumber == sChequeNumber)
+                if (storage[i].sChequeNumber == sChequeNumber)
                 {
-                    result = storage[num2];
+                    result = storage[i];
                 }
             }
             return result;
@@ -292,19 +290,19 @@ namespace SylaRia
             bool changed = false;
             RKStTransaction[] storage2 = new RKStTransaction[storage.Length];
             int index = 0;
-            for (int num3 = 0; num3 < storage.Length; num3++)
+            for (int i = 0; i < storage.Length; i++)
             {
-                if (storage[num3].sChequeNumber == RKStTransaction.sChequeNumber)
+                if (storage[i].sChequeNumber == RKStTransaction.sChequeNumber)
                 {
                     changed = true;
                 }
                 else
                 {
                     storage2[index] = new RKStTransaction();
-                    storage2[index].sChequeNumber = storage[num3].sChequeNumber;
-                    storage2[index].sTransaction = storage[num3].sTransaction;
-                    storage2[index].sCardNumber = storage[num3].sCardNumber;
-                    storage2[index].sDate = storage[num3].sDate;
+                    storage2[index].sChequeNumber = storage[i].sChequeNumber;
+                    storage2[index].sTransaction = storage[i].sTransaction;
+                    storage2[index].sCardNumber = storage[i].sCardNumber;
+                    storage2[index].sDate = storage[i].sDate;
                     index++;
                 }
             }
@@ -390,8 +388,7 @@ namespace SylaRia
             }
             for (int i = 0; i < rkArray.GetCount(); i++)
             {
-                RKData tmpData = new RKData();
-                tmpData = rkArray.GetItemAt(i);
+                RKData tmpData = rkArray.GetItemAt(i);
                 if (tmpData.Card == data.Card)
                 {
                     rkArray.RemoveItem(i);
@@ -627,7 +624,7 @@ namespace SylaRia
             {
                 return false;
             }
-            global::System.IO.TextReader textReader = new StreamReader(sBINsFile);
+            TextReader textReader = new StreamReader(sBINsFile);
             string str = "";
             while (true)
             {
@@ -669,16 +666,16 @@ namespace SylaRia
                 sCard = "0" + sCard;
             }
             sCard = "255" + sCard;
-            int[] num = new int[13];
-            int num2;
+            int[] digits = new int[13];
+            int i;
             try
             {
-                for (num2 = 0; num2 <= 11; num2++)
+                for (i = 0; i <= 11; i++)
                 {
                     // Any non-digit makes this throw, and the method then returns the empty
                     // string. Input longer than 9 characters only has its first 12 characters
                     // used.
-                    num[num2] = Convert.ToInt16(sCard.Substring(num2, 1));
+                    digits[i] = Convert.ToInt16(sCard.Substring(i, 1));
                 }
             }
             catch
@@ -687,16 +684,16 @@ namespace SylaRia
             }
             // EAN weighting puts 1 on even positions and 3 on odd positions. For 255000001234 this
             // gives 2+5+0+0+1+3 plus (5+0+0+0+2+4)*3 = 44.
-            int num3 = ((((((num[0] + num[2]) + num[4]) + num[6]) + num[8]) + num[10]) + ((((((num[1] + num[3]) + num[5]) + num[7]) + num[9]) + num[0xb]) * 3));
+            int sum = digits[0] + digits[2] + digits[4] + digits[6] + digits[8] + digits[10] + (digits[1] + digits[3] + digits[5] + digits[7] + digits[9] + digits[11]) * 3;
             // The check digit rounds the total up to the next multiple of 10: 50 - 44 = 6. It is 0
             // when the total is already a multiple of 10.
-            int num5 = ((int)(System.Math.Ceiling((decimal)num3 / 10) * 10)) - num3;
+            int checkDigit = (int)(Math.Ceiling((decimal)sum / 10) * 10) - sum;
             sCard = "";
-            for (num2 = 0; num2 <= 11; num2++)
+            for (i = 0; i <= 11; i++)
             {
-                sCard += num[num2];
+                sCard += digits[i];
             }
-            sCard = sCard + num5.ToString();
+            sCard = sCard + checkDigit.ToString();
             return sCard;
         }
         
@@ -728,18 +725,18 @@ namespace SylaRia
 
             RKFreeOldStructs(rkArray);
 
-            RKData m_Structs;
-            bool bResult = FindDataByCard(Card, out m_Structs);
+            RKData rkData;
+            bool bResult = FindDataByCard(Card, out rkData);
             if (bResult == false)
             {
-                if (NewData(Card, ref m_Structs))
+                if (NewData(Card, ref rkData))
                 {
                     lc.WriteLog("New Card");
-                    if (!GetInfoByCard(ref m_Structs))
+                    if (!GetInfoByCard(ref rkData))
                     {
                         Err = true;
                     }
-                    RewriteData(m_Structs);
+                    RewriteData(rkData);
                 }
                 else
                 {
@@ -749,18 +746,18 @@ namespace SylaRia
              
             // Non-short-circuit | gives the same result as || here, since both operands are
             // side-effect free.
-            if (NewQuery(m_Structs) | (m_Structs.bTransactionComplete))
+            if (NewQuery(rkData) | (rkData.bTransactionComplete))
             {
-                if (m_Structs.bTransactionComplete)
+                if (rkData.bTransactionComplete)
                 {
                     lc.WriteLog("First query after transaction by card");
                 }
                 lc.WriteLog("NewQuery");
-                if (!GetInfoByCard(ref m_Structs))
+                if (!GetInfoByCard(ref rkData))
                 {
                     Err = true;
                 }
-                RewriteData(m_Structs);
+                RewriteData(rkData);
             }
             else
             {
@@ -775,7 +772,7 @@ namespace SylaRia
             rkInfo.Manager = 0;
             // The discount code sent to the POS depends on whether points can be redeemed, and
             // both codes come from settings with defaults of 55 and 77.
-            if (m_Structs.iMaxDiscount == 0)
+            if (rkData.iMaxDiscount == 0)
             {
                 rkInfo.Discount = (ushort)lc.GetAddParameter("ТМК нулевой скидки", 55);
             }
@@ -786,7 +783,7 @@ namespace SylaRia
             rkInfo.Summa = 0;
             rkInfo.Holder = Holder;
             rkInfo.Bonus = 0;
-            if (m_Structs.CardActive)
+            if (rkData.CardActive)
             {
                 rkInfo.Locked = 0;
             }
@@ -800,14 +797,14 @@ namespace SylaRia
             {
                 rkInfo.Locked = 1;            
             }          
-            rkInfo.DiscLimit = m_Structs.iMaxDiscount;
+            rkInfo.DiscLimit = rkData.iMaxDiscount;
             rkInfo.Unpay = 0;
-            rkInfo.DopInfo = m_Structs.sMessage;
+            rkInfo.DopInfo = rkData.sMessage;
             rkInfo.Sum2 = 0;
             rkInfo.Sum3 = 0;
             rkInfo.Sum4 = 0;
             rkInfo.Sum5 = 0;
-            rkInfo.CardNumber = m_Structs.Account;
+            rkInfo.CardNumber = rkData.Account;
             rkInfo.Sum6 = 0;
             rkInfo.Sum7 = 0;
             rkInfo.Sum8 = 0;
@@ -833,19 +830,19 @@ namespace SylaRia
 
             RKFreeOldStructs(rkArray);
             
-            RKData m_Structs;
-            bool bResult = FindDataByCard(Card, out m_Structs);
+            RKData rkData;
+            bool bResult = FindDataByCard(Card, out rkData);
             if (bResult == false)
             {
                 // This log line runs when the card was not found in the cache.
                 lc.WriteLog("Card Finded");
-                if (NewData(Card, ref m_Structs))
+                if (NewData(Card, ref rkData))
                 {
-                    if (!GetInfoByCard(ref m_Structs))
+                    if (!GetInfoByCard(ref rkData))
                     {
                         Err = true;
                     }
-                    RewriteData(m_Structs);
+                    RewriteData(rkData);
                 }
                 else
                 {
@@ -853,14 +850,14 @@ namespace SylaRia
                 }
             }
             
-            if (NewQuery(m_Structs) | (m_Structs.bTransactionComplete))
+            if (NewQuery(rkData) | (rkData.bTransactionComplete))
             {
                 lc.WriteLog("New query");
-                if (!GetInfoByCard(ref m_Structs))
+                if (!GetInfoByCard(ref rkData))
                 {
                     Err = true;
                 }
-                RewriteData(m_Structs);
+                RewriteData(rkData);
             }            
             
             string Holder = "";
@@ -869,7 +866,7 @@ namespace SylaRia
             rkInfo.StopDate = 0;
             rkInfo.Holy = 0;
             rkInfo.Manager = 0;
-            if (m_Structs.iMaxDiscount == 0)
+            if (rkData.iMaxDiscount == 0)
             {
                 rkInfo.Discount = (ushort)lc.GetAddParameter("ТМК нулевой скидки", 55);
             }
@@ -877,10 +874,10 @@ namespace SylaRia
             {
                 rkInfo.Discount = (ushort)lc.GetAddParameter("ТМК максимальной скидки", 77);
             }
-            rkInfo.Summa = m_Structs.iBalance;
+            rkInfo.Summa = rkData.iBalance;
             rkInfo.Holder = Holder;
             rkInfo.Bonus = 0;
-            if (m_Structs.CardActive)
+            if (rkData.CardActive)
             {
                 rkInfo.Locked = 0;
             }
@@ -892,14 +889,14 @@ namespace SylaRia
             {
                 rkInfo.Locked = 1;
             }
-            rkInfo.DiscLimit = m_Structs.iMaxDiscount;
+            rkInfo.DiscLimit = rkData.iMaxDiscount;
             rkInfo.Unpay = 0;
-            rkInfo.DopInfo = m_Structs.sMessage;
+            rkInfo.DopInfo = rkData.sMessage;
             rkInfo.Sum2 = 0;
             rkInfo.Sum3 = 0;
             rkInfo.Sum4 = 0;
             rkInfo.Sum5 = 0;
-            rkInfo.CardNumber = m_Structs.Account;
+            rkInfo.CardNumber = rkData.Account;
             rkInfo.Sum6 = 0;
             rkInfo.Sum7 = 0;
             rkInfo.Sum8 = 0;
@@ -913,31 +910,31 @@ namespace SylaRia
             }
             else
             {
-                rkInfo.ScreenInfo = m_Structs.sMessage;
+                rkInfo.ScreenInfo = rkData.sMessage;
             }
-            rkInfo.DopInfo = m_Structs.sDopInfo;
+            rkInfo.DopInfo = rkData.sDopInfo;
             DateTime now = DateTime.Now;
-            long diff = now.Ticks - m_Structs.lastTransaction.Ticks;
+            long diff = now.Ticks - rkData.lastTransaction.Ticks;
             TimeSpan sDiff = new TimeSpan(diff);
             // Within 30 seconds of a transaction, the slip text from that transaction is reused.
             if (sDiff.TotalSeconds < 30)
             {
-                if (m_Structs.sPrintInfo != string.Empty)
+                if (rkData.sPrintInfo != string.Empty)
                 {
-                    rkInfo.PrintInfo = m_Structs.sPrintInfo;
+                    rkInfo.PrintInfo = rkData.sPrintInfo;
                 }
             }
             else
             {
-                if (m_Structs.sCardPAN != null & m_Structs.sCardPAN != string.Empty)
+                if (rkData.sCardPAN != null & rkData.sCardPAN != string.Empty)
                 {
                     // Only the last 4 of the first 16 PAN digits are printed; of a shorter PAN,
                     // its last 4.
-                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + "************" + m_Structs.sCardPAN.Substring(Math.Min(12, m_Structs.sCardPAN.Length - 4), 4) + lc.NextLine();
+                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + "************" + rkData.sCardPAN.Substring(Math.Min(12, rkData.sCardPAN.Length - 4), 4) + lc.NextLine();
                 }
                 else
                 {
-                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + m_Structs.sCardNumber + lc.NextLine();
+                    rkInfo.PrintInfo = "Карта ПОЛЬЗА: " + rkData.sCardNumber + lc.NextLine();
                 }
                 rkInfo.PrintInfo += "\r\n";
             }
@@ -947,7 +944,6 @@ namespace SylaRia
         internal int Transaction(int Card, RKTransactInfo Info)
         {
             string sCardNumber = GenCardNumber(Card.ToString());
-            RKTransactInfo RKTransactInfo = Info;
             if (lc == null)
             {
                 lc = new SylaRia();
@@ -955,16 +951,16 @@ namespace SylaRia
             }
             lc.lct.WriteLog("Transaction");
             int ret = 0;
-            int summa = (int)RKTransactInfo.Summa;
-            lc.lct.WriteLog("Transaction Kind: " + RKTransactInfo.Kind.ToString() + " Summa: " + summa.ToString());
-            uint RKCheckB = RKTransactInfo.RKCheckB;
-            if (RKTransactInfo.Kind == 1 && summa < 0)
+            int summa = (int)Info.Summa;
+            lc.lct.WriteLog("Transaction Kind: " + Info.Kind.ToString() + " Summa: " + summa.ToString());
+            uint RKCheckB = Info.RKCheckB;
+            if (Info.Kind == 1 && summa < 0)
             {
                 summa *= -1;
                 // Discounts accumulate in this instance field until the check's Kind 3 payment.
                 iRKDiscount += summa;
             }
-            if (RKTransactInfo.Kind == 3)
+            if (Info.Kind == 3)
             {
                 ret = lc.GetMaxDiscount100(sCardNumber, RKCheckB.ToString(), summa + iRKDiscount);
                 lc.lct.WriteLog("Transaction Ret: " + ret.ToString());
@@ -1038,14 +1034,12 @@ namespace SylaRia
                         // throws on a non-numeric value, which aborts the whole call.
                         string restaurant = sSysparams.Substring(0, 4);
                         int restcode = Convert.ToInt32(sSysparams.Substring(4));
-                        restcode.ToString();
                     }
                     RKIndex = sXML.IndexOf("UnitNum=\"");
                     if (RKIndex != -1)
                     {
                         sXML = sXML.Substring(RKIndex + 9);
                         int unitnum = Convert.ToInt32(sXML.Substring(0, sXML.IndexOf("\"")));
-                        unitnum.ToString();
                     }
                     RKIndex = sXML.IndexOf("<CheckLine ");
                     int LinesCount = 1;
@@ -1115,14 +1109,12 @@ namespace SylaRia
                         string sSysparams = sXML.Substring(0, sXML.IndexOf("\""));
                         string restaurant = sSysparams.Substring(0, 4);
                         int restcode = Convert.ToInt32(sSysparams.Substring(4));
-                        restcode.ToString();
                     }
                     RKIndex = sXML.IndexOf("UnitNum=\"");
                     if (RKIndex != -1)
                     {
                         sXML = sXML.Substring(RKIndex + 9);
                         int unitnum = Convert.ToInt32(sXML.Substring(0, sXML.IndexOf("\"")));
-                        unitnum.ToString();
                     }
                     RKIndex = sXML.IndexOf("<CheckLine ");
                     int LinesCount = 1;
@@ -1188,14 +1180,12 @@ namespace SylaRia
                     string sSysparams = sXML.Substring(0, sXML.IndexOf("\""));
                     string restaurant = sSysparams.Substring(0, 4);
                     int restcode = Convert.ToInt32(sSysparams.Substring(4));
-                    restcode.ToString();
                 }
                 RKIndex = sXML.IndexOf("UnitNum=\"");
                 if (RKIndex != -1)
                 {
                     sXML = sXML.Substring(RKIndex + 9);
                     int unitnum = Convert.ToInt32(sXML.Substring(0, sXML.IndexOf("\"")));
-                    unitnum.ToString();
                 }
                 RKIndex = sXML.IndexOf("<CheckLine ");
                 int LinesCount = 1;
@@ -1458,8 +1448,7 @@ namespace SylaRia
             {
                 if (summa < 0)
                 {
-                    RKStTransaction rkTransact = new RKStTransaction();
-                    rkTransact = RKFindTransaction(RKCheck);
+                    RKStTransaction rkTransact = RKFindTransaction(RKCheck);
                     // Errors are swallowed so the POS always gets 0. When no record matches, null
                     // ids go to CancelTransaction.
                     try
@@ -1644,10 +1633,10 @@ namespace SylaRia
             SylaRia.ArrayItems LCArray = lc.CreateArrayItems();
             Item LCItem = null;
             StringReader reader = new StringReader(sXML);
-            XmlTextReader reader2;
+            XmlTextReader xmlReader;
             try
             {
-                reader2 = new XmlTextReader(reader);
+                xmlReader = new XmlTextReader(reader);
             }
             catch 
             {
@@ -1655,7 +1644,7 @@ namespace SylaRia
             }
             // A null resolver stops the reader from fetching external resources named in the
             // document.
-            reader2.XmlResolver = null;
+            xmlReader.XmlResolver = null;
             string sFullPath = "";
             decimal chequeSumm = 0;
             decimal discSumm = 0;
@@ -1667,28 +1656,28 @@ namespace SylaRia
             // error.
             try
             {
-                while (reader2.Read())
+                while (xmlReader.Read())
                 {
-                    if (reader2.NodeType == XmlNodeType.Element)
+                    if (xmlReader.NodeType == XmlNodeType.Element)
                     {
                         // Empty elements are not added to the path, since no end tag will remove
                         // them. Their attributes are still parsed with the parent's path.
-                        if (!reader2.IsEmptyElement)
+                        if (!xmlReader.IsEmptyElement)
                         {
-                            sFullPath = sFullPath + "<" + reader2.Name + ">";
+                            sFullPath = sFullPath + "<" + xmlReader.Name + ">";
                         }
-                        while (reader2.MoveToNextAttribute()) 
+                        while (xmlReader.MoveToNextAttribute()) 
                         {
-                            Parse6_105(sFullPath, reader2.Name, reader2.Value, ref sCard, ref sChequeNumber, ref LCArray, ref chequeSumm, ref discSumm, ref LCItem);
+                            Parse6_105(sFullPath, xmlReader.Name, xmlReader.Value, ref sCard, ref sChequeNumber, ref LCArray, ref chequeSumm, ref discSumm, ref LCItem);
 
                         }
                     }
                     else
                     {
-                        if (reader2.NodeType == XmlNodeType.EndElement)
+                        if (xmlReader.NodeType == XmlNodeType.EndElement)
                         {
                             // Drops the trailing "<name>", which is the name plus two characters.
-                            sFullPath = sFullPath.Substring(0, (sFullPath.Length - (reader2.Name.Length + 2)));
+                            sFullPath = sFullPath.Substring(0, (sFullPath.Length - (xmlReader.Name.Length + 2)));
                         }
                     }
                 }
