@@ -303,7 +303,6 @@ namespace SylaRia
 				for (int i = 0; i < Count; i++)
 				{
 					IntPtr ipItem = new IntPtr(List.ToInt64() + Marshal.SizeOf(typeof(RKTransactInfoEx)) * i);
-					temp[i] = new RKTransactInfoEx();
 					temp[i] = (RKTransactInfoEx)Marshal.PtrToStructure(ipItem, typeof(RKTransactInfoEx));
 				}
 			}
@@ -361,7 +360,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(Items)) * idx);
 				tItems[idx] = (Items)Marshal.PtrToStructure(ipItem, typeof(Items));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = Marshal.PtrToStringAnsi(tItems[idx].Article);
 				tItem.ArticleName = Marshal.PtrToStringAnsi(tItems[idx].ArticleName);
@@ -441,7 +439,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -475,7 +472,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
 				tItems[idx] = (ItemsLim)Marshal.PtrToStructure(ipItem, typeof(ItemsLim));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -505,7 +501,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -529,8 +524,7 @@ namespace SylaRia
 		{
 			if (lc != null)
 			{
-				SylaRia.ArrayItems aBonus = new SylaRia.ArrayItems();
-				aBonus = (SylaRia.ArrayItems)lc.GetBonusByItems();
+				SylaRia.ArrayItems aBonus = (SylaRia.ArrayItems)lc.GetBonusByItems();
 				if (aBonus == null)
 				{
 					return 0;
@@ -551,8 +545,7 @@ namespace SylaRia
 			int iCount = 0;
 			if (lc != null)
 			{
-				SylaRia.ArrayItems aItems = new SylaRia.ArrayItems();
-				aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
+				SylaRia.ArrayItems aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
 				if (aItems == null)
 				{
 					ipItemsOut = ipItems;
@@ -602,11 +595,9 @@ namespace SylaRia
 		{
 			ipItems = new System.IntPtr(0);
 			int iCount = 0;
-			iCount = 0;
 			if (lc != null)
 			{
-				SylaRia.ArrayItems aItems = new SylaRia.ArrayItems();
-				aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
+				SylaRia.ArrayItems aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
 				if (aItems == null)
 				{
 					return ipItems;
@@ -649,11 +640,9 @@ namespace SylaRia
 		{
 			ipItems = new System.IntPtr(0);
 			int iCount = 0;
-			iCount = 0;
 			if (lc != null)
 			{
-				SylaRia.ArrayItems aItems = new SylaRia.ArrayItems();
-				aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
+				SylaRia.ArrayItems aItems = (SylaRia.ArrayItems)lc.GetBonusByItems();
 				if (aItems == null)
 				{
 					return ipItems;
@@ -798,7 +787,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(Items)) * idx);
 				tItems[idx] = (Items)Marshal.PtrToStructure(ipItem, typeof(Items));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = Marshal.PtrToStringAnsi(tItems[idx].Article);
 				tItem.ArticleName = Marshal.PtrToStringAnsi(tItems[idx].ArticleName);
@@ -827,7 +815,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -862,7 +849,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -905,7 +891,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsLim)) * idx);
 				tItems[idx] = (ItemsLim)Marshal.PtrToStructure(ipItem, typeof(ItemsLim));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
@@ -934,7 +919,6 @@ namespace SylaRia
 				IntPtr ipItem = new IntPtr(ipItems.ToInt64() + Marshal.SizeOf(typeof(ItemsX)) * idx);
 				tItems[idx] = (ItemsX)Marshal.PtrToStructure(ipItem, typeof(ItemsX));
 				Item tItem = new Item();
-				tItem = new Item();
 				tItem.PositionNumber = tItems[idx].PositionNumber;
 				tItem.Article = tItems[idx].Article;
 				tItem.ArticleName = tItems[idx].ArticleName;
