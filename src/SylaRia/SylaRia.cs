@@ -62,7 +62,6 @@ namespace SylaRia
                 {
                     if (i != nIndex)
                     {
-                        newObj[i2] = new Object();
                         newObj[i2] = obj[i];
                         i2++;
                     }
@@ -298,7 +297,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             return ContractChequeItems(sCardNumber, sContractNumber, sChequeNumber, itItems);
@@ -324,7 +322,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             return ContractReturnItems(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, itItems);
@@ -632,7 +629,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal ret = lct.GoodsReturnItems(sCardNumber, sReturnNumber, sPurchaseNumber, dtPurchaseDate, itItems);
@@ -659,7 +655,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal ret;
@@ -723,8 +718,7 @@ namespace SylaRia
         public object GetBonusByItems()
         {
             ArrayItems aiItems = new ArrayItems();
-            Item[] itItems = new Item[0];
-            itItems = lct.GetBonusByItems();
+            Item[] itItems = lct.GetBonusByItems();
             if (itItems != null)
             {
                 for (int i = 0; i < itItems.Length; i++)
@@ -737,8 +731,7 @@ namespace SylaRia
         public object PreGetBonusByItems(decimal dDiscount)
         {
             ArrayItems aiItems = new ArrayItems();
-            Item[] itItems = new Item[0];
-            itItems = lct.PreGetBonusByItems(dDiscount);
+            Item[] itItems = lct.PreGetBonusByItems(dDiscount);
             if (itItems != null)
             {
                 for (int i = 0; i < itItems.Length; i++)
@@ -765,7 +758,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             if (!cmn.bWriteoffRequest)
@@ -809,7 +801,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal r = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
@@ -841,7 +832,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -869,7 +859,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -923,7 +912,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -965,8 +953,7 @@ namespace SylaRia
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
                 itItems[i] = new Item();
-                Item itTemp = new Item();
-                itTemp = aiItems.GetItemAt(i);
+                Item itTemp = aiItems.GetItemAt(i);
                 itItems[i].PositionNumber = itTemp.PositionNumber;
                 itItems[i].Article = itTemp.Article;
                 itItems[i].ArticleName = itTemp.ArticleName;
@@ -1043,7 +1030,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -1160,7 +1146,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -1198,7 +1183,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -1295,8 +1279,7 @@ namespace SylaRia
         {
             ArrayItems100 aiItems = new ArrayItems100();
             Item100 it100;
-            Item[] itItems = new Item[0];
-            itItems = lct.GetBonusByItems();
+            Item[] itItems = lct.GetBonusByItems();
             for (int i = 0; i < itItems.Length; i++)
             {
                 it100 = new Item100();
@@ -1571,8 +1554,7 @@ namespace SylaRia
 
         public int CancelTransactionServ(string sCardNumber, string sTRansID, object posObj)
         {
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -1809,8 +1791,7 @@ namespace SylaRia
         }
         public decimal GetMaxDiscount2(string sCardNumber, string sChequeNumber, decimal dChequeSum, object posObj)
         {
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -1984,8 +1965,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -1994,7 +1974,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal retVal = 0;
@@ -2091,8 +2070,7 @@ namespace SylaRia
 
         public decimal DoPurchase2(string sCardNumber, string sChequeNumber, object oaiItems, object posObj)
         {
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2100,11 +2078,9 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
-            decimal retVal = 0;
-            retVal = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
+            decimal retVal = ChequeItems(sCardNumber, sChequeNumber, "no", itItems);
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2140,8 +2116,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2185,8 +2160,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2194,7 +2168,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal retVal = lct.GoodsReturnItems(sCardNumber, sReturnNumber, sPurchaseNumber, dtPurchaseDate, itItems);
@@ -2234,8 +2207,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2243,7 +2215,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
             }
             decimal retVal = lct.GoodsReturnItemsDiff(sCardNumber, sReturnNumber, sPurchaseNumber, dtPurchaseDate, itItems, sPos);
@@ -2282,8 +2253,7 @@ namespace SylaRia
                     lct.Sale = saleArray[i].Sale;
                     lct.Transaction = saleArray[i].Transaction;
                     ArrayItems aiItems = new ArrayItems();
-                    Item[] itItems = new Item[0];
-                    itItems = lct.GetBonusByItems();
+                    Item[] itItems = lct.GetBonusByItems();
                     for (int j = 0; j < itItems.Length; j++)
                     {
                         aiItems.AddItem(itItems[j]);
@@ -2391,7 +2361,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems);
+            decimal res = ContractChequeItems100(sCardNumber, sContractNumber, sChequeNumber, oaiItems);
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2429,7 +2399,7 @@ namespace SylaRia
                 }
             }
 
-            decimal res = (decimal)ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems);
+            decimal res = ContractReturnItems100(sCardNumber, sContractNumber, sRetNumber, sChequeNumber, dtDateTime, oaiItems);
             bool bAdd = true;
             for (int i = 0; i < saleArray.Length; i++)
             {
@@ -2548,8 +2518,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2715,8 +2684,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2819,8 +2787,7 @@ namespace SylaRia
 
         public int DoPurchase100_2(string sCardNumber, string sChequeNumber, object oaiItems, object posObj)
         {
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2828,7 +2795,6 @@ namespace SylaRia
             Item[] itItems = new Item[aiItems.GetCount()];
             for (int i = 0; i < aiItems.GetCount(); i++)
             {
-                itItems[i] = new Item();
                 itItems[i] = aiItems.GetItemAt(i);
                 itItems[i].Price = (decimal)((double)itItems[i].Price / 100);
                 itItems[i].Quantity = (decimal)((double)itItems[i].Quantity / 1000);
@@ -2888,8 +2854,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2929,8 +2894,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -2972,8 +2936,7 @@ namespace SylaRia
                 lct.sMessage = "Карта не является картой Пльза";
                 return -3;
             }
-            POSServ posServ = new POSServ();
-            posServ = (POSServ)posObj;
+            POSServ posServ = (POSServ)posObj;
             lct.cmn.sOrganization = posServ.OrgUnit;
             lct.cmn.sBusinessUnit = posServ.BuisnessUnit;
             lct.cmn.sPOS = posServ.POS;
@@ -3017,8 +2980,7 @@ namespace SylaRia
                     lct.Sale = saleArray[i].Sale;
                     lct.Transaction = saleArray[i].Transaction;
                     ArrayItems aiItems = new ArrayItems();
-                    Item[] itItems = new Item[0];
-                    itItems = lct.GetBonusByItems();
+                    Item[] itItems = lct.GetBonusByItems();
                     for (int j = 0; j < itItems.Length; j++)
                     {
                         itItems[j].Price = (Int32)(itItems[j].Price * 100);
@@ -3249,7 +3211,7 @@ namespace SylaRia
 
             if (cmn.bRound)
             {
-                cmn.dMinSumm = (decimal)(Math.Ceiling(cmn.dMinSumm));
+                cmn.dMinSumm = Math.Ceiling(cmn.dMinSumm);
             }
             else
             {
@@ -3861,21 +3823,21 @@ namespace SylaRia
             int iPos = sVer.IndexOf(".", 0);
             if (iPos > -1)
             {
-                ver.Major = (int)Convert.ToInt32(sVer.Substring(0, iPos));
+                ver.Major = Convert.ToInt32(sVer.Substring(0, iPos));
                 sVer = sVer.Remove(0, iPos + 1);
 
                 iPos = sVer.IndexOf(".", 0);
                 if (iPos > -1)
                 {
-                    ver.Minor = (int)Convert.ToInt32(sVer.Substring(0, iPos));
+                    ver.Minor = Convert.ToInt32(sVer.Substring(0, iPos));
                     sVer = sVer.Remove(0, iPos + 1);
 
                     iPos = sVer.IndexOf(".", 0);
                     if (iPos > -1)
                     {
-                        ver.Release = (int)Convert.ToInt32(sVer.Substring(0, iPos));
+                        ver.Release = Convert.ToInt32(sVer.Substring(0, iPos));
                         sVer = sVer.Remove(0, iPos + 1);
-                        ver.Build = (int)Convert.ToInt32(sVer);
+                        ver.Build = Convert.ToInt32(sVer);
                     }
                 }
             }
@@ -4104,8 +4066,7 @@ namespace SylaRia
                 catch
                 {
 
-                    return (new DateTime(
-                    Convert.ToInt32(0)));
+                    return (new DateTime(0));
                 }
             }
         }
@@ -4142,7 +4103,7 @@ namespace SylaRia
         {
             try
             {
-                return (int)(Convert.ToInt32(str));
+                return Convert.ToInt32(str);
             }
             catch
             {
@@ -4154,7 +4115,7 @@ namespace SylaRia
             try
             {
                 string sSep = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
-                return (decimal)(Convert.ToDecimal(str.Replace(".", sSep)));
+                return Convert.ToDecimal(str.Replace(".", sSep));
             }
             catch
             {
