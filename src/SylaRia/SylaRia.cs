@@ -573,8 +573,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -588,8 +588,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -603,8 +603,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -618,8 +618,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -644,8 +644,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -674,8 +674,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -685,12 +685,12 @@ namespace SylaRia
             {
                 return Cheque(sCardNumber, sChequeNumber, dChequeSum);
             }
-            if (radio == 2)
+            if (cardKind == 2)
             {
                 lct.CreateCheque(sCardNumber, sChequeNumber, dChequeSum);
                 return 0;
             }
-            if (radio == 1)
+            if (cardKind == 1)
             {
                 if (sLastNumber == sChequeNumber)
                 {
@@ -747,8 +747,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -764,12 +764,12 @@ namespace SylaRia
             {
                 return ChequeItems(sCardNumber, sChequeNumber, "get", itItems);
             }
-            if (radio == 2)
+            if (cardKind == 2)
             {
                 lct.CreateCheque(sCardNumber, sChequeNumber, itItems);
                 return 0;
             }
-            if (radio == 1)
+            if (cardKind == 1)
             {
                 if (sLastNumber == sChequeNumber)
                 {
@@ -941,8 +941,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -989,12 +989,12 @@ namespace SylaRia
                 return (Convert.ToInt32(sc));
 
             }
-            if (radio == 2)
+            if (cardKind == 2)
             {
                 lct.CreateCheque(sCardNumber, sChequeNumber, itItems);
                 return 0;
             }
-            if (radio == 1)
+            if (cardKind == 1)
             {
                 if (sLastNumber == sChequeNumber)
                 {
@@ -1067,8 +1067,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1084,8 +1084,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1105,8 +1105,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1120,8 +1120,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1135,8 +1135,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1172,8 +1172,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1212,8 +1212,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1228,12 +1228,12 @@ namespace SylaRia
                 }
                 return (Convert.ToInt32(res));
             }
-            if (radio == 2)
+            if (cardKind == 2)
             {
                 lct.CreateCheque(sCardNumber, sChequeNumber, (decimal)((double)iPurchaseSum / 100));
                 return 0;
             }
-            if (radio == 1)
+            if (cardKind == 1)
             {
                 if (sLastNumber == sChequeNumber)
                 {
@@ -1299,8 +1299,8 @@ namespace SylaRia
 
         public int GetBalance100(string sCardNumber)
         {
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1757,8 +1757,8 @@ namespace SylaRia
         }
         public decimal GetBalance2(string sCardNumber, object posObj)
         {
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1776,8 +1776,8 @@ namespace SylaRia
         }
         public decimal GetBalanceMS2(string sCardNumber, object posObj)
         {
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1801,8 +1801,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -1834,11 +1834,11 @@ namespace SylaRia
             }
             else
             {
-                if (radio == 2)
+                if (cardKind == 2)
                 {
                     retVal = 0;
                 }
-                if (radio == 1)
+                if (cardKind == 1)
                 {
                     bool bAdd = true;
                     SaleArray saT = new SaleArray();
@@ -1958,8 +1958,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2003,11 +2003,11 @@ namespace SylaRia
             }
             else
             {
-                if (radio == 2)
+                if (cardKind == 2)
                 {
                     retVal = 0;
                 }
-                if (radio == 1)
+                if (cardKind == 1)
                 {
                     bool bAdd = true;
                     SaleArray saT = new SaleArray();
@@ -2109,8 +2109,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2153,8 +2153,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2200,8 +2200,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2467,8 +2467,8 @@ namespace SylaRia
 
         public int GetBalance100_2(string sCardNumber, object posObj)
         {
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2487,8 +2487,8 @@ namespace SylaRia
         }
         public int GetBalanceMS100_2(string sCardNumber, object posObj)
         {
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2511,8 +2511,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2550,11 +2550,11 @@ namespace SylaRia
             }
             else
             {
-                if (radio == 2)
+                if (cardKind == 2)
                 {
                     retVal = 0;
                 }
-                if (radio == 1)
+                if (cardKind == 1)
                 {
                     bool bAdd = true;
                     SaleArray saT = new SaleArray();
@@ -2677,8 +2677,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2717,11 +2717,11 @@ namespace SylaRia
             }
             else
             {
-                if (radio == 2)
+                if (cardKind == 2)
                 {
                     retVal = 0;
                 }
-                if (radio == 1)
+                if (cardKind == 1)
                 {
                     bool bAdd = true;
                     SaleArray saT = new SaleArray();
@@ -2847,8 +2847,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2887,8 +2887,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -2929,8 +2929,8 @@ namespace SylaRia
             {
                 WriteLog("CardNumber: " + sCardNumber);
             }
-            int radio = IsWriteOffCard(sCardNumber);
-            if (radio == 3)
+            int cardKind = IsWriteOffCard(sCardNumber);
+            if (cardKind == 3)
             {
                 lct.FakeCN();
                 lct.sMessage = "Карта не является картой Пльза";
@@ -3091,7 +3091,7 @@ namespace SylaRia
 
             cmn.dQueueMinuts = GetAddParameter("Период отправки сохраненных операций на процессинг, мин.", cmn.dQueueMinuts);
             cmn.dUpdateHours = GetAddParameter("Период запроса на обновление программы, час.", cmn.dUpdateHours);
-            int iRaiseVariable = GetAddParameter("Задержка перезаписи файла на его освобождение, сек.", 1);
+            int iUpdaterDelay = GetAddParameter("Задержка перезаписи файла на его освобождение, сек.", 1);
             int iUpdaterLoop = GetAddParameter("Период попытки перезаписи файла при обновлении, сек.", 10);
             int iUpdaterTime = GetAddParameter("Время ожидания освобождения файла для обновления, час.", 24);
 
