@@ -29,7 +29,7 @@ namespace SylaRia
     internal Parameter[] param = new Parameter[0];
     internal string sWorkDir;
     internal string sHttpProxy;
-    internal int sHttpPort;
+    internal int iHttpPort;
     internal string sProxyUser;
     internal string sProxyPassword;
     internal string sProxyDomain;

@@ -3200,7 +3200,7 @@ namespace SylaRia
             if (cmn.bUseProxy)
             {
                 cmn.sHttpProxy = GetAddParameter("Адрес прокси сервера", cmn.sHttpProxy);
-                cmn.sHttpPort = GetAddParameter("Порт прокси сервера", cmn.sHttpPort);
+                cmn.iHttpPort = GetAddParameter("Порт прокси сервера", cmn.iHttpPort);
                 cmn.sProxyUser = GetAddParameter("Пользователь прокси сервера", cmn.sProxyUser);
                 cmn.sProxyPassword = GetAddParameter("Пароль прокси сервера", cmn.sProxyPassword);
                 cmn.sProxyDomain = GetAddParameter("Домен прокси сервера", cmn.sProxyDomain);
@@ -3580,7 +3580,7 @@ namespace SylaRia
                 }
                 if (cmn.bUseProxy)
                 {
-                    WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.sHttpPort);
+                    WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.iHttpPort);
                     myProxy.Credentials = new NetworkCredential(cmn.sProxyUser, cmn.sProxyPassword, cmn.sProxyDomain);
                     request.Proxy = myProxy;
                 }
@@ -3875,7 +3875,7 @@ namespace SylaRia
 
             if (cmn.bUseProxy)
             {
-                WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.sHttpPort);
+                WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.iHttpPort);
                 myProxy.Credentials = new NetworkCredential(cmn.sProxyUser, cmn.sProxyPassword, cmn.sProxyDomain);
                 request.Proxy = myProxy;
             }

@@ -133,7 +133,7 @@ namespace SylaRia
                     Encoding.UTF8.GetBytes(cmn.sDomain + "\\" + cmn.sUser + ":" + cmn.sPassword));
                 if (cmn.bUseProxy)
                 {
-                    WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.sHttpPort);
+                    WebProxy myProxy = new WebProxy(cmn.sHttpProxy, cmn.iHttpPort);
                     myProxy.Credentials = new NetworkCredential(cmn.sProxyUser, cmn.sProxyPassword, cmn.sProxyDomain);
                     req.Proxy = myProxy;
                 }
